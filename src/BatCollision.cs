@@ -193,7 +193,7 @@ internal sealed class BatCollision
 	}
 	private bool Interval(BatSegment from, BatSegment to, float radius, float lo, float hi, out BatImpact impact)
 	{
-		var first = BatSegment.Lerp(from, to, lo), last = BatSegment.Lerp(from, to, hi);
+		BatSegment first = BatSegment.Lerp(from, to, lo), last = BatSegment.Lerp(from, to, hi);
 		// The radius is inflated by half the largest endpoint travel plus the sagitta from
 		// rotating the shaft, so the capsule at the midpoint covers the whole motion in between.
 		float angle = Vector3.Angle(first.B - first.A, last.B - last.A) * Mathf.Deg2Rad;
