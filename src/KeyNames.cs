@@ -47,8 +47,8 @@ internal static class KeyNames
 		}
 		if (key >= KeyCode.Mouse3 && key <= KeyCode.Mouse6)
 		{
-			// Mouse3 is 323, so Mouse3..Mouse6 show as "Mouse 1".."Mouse 4".
-			return "Mouse " + ((int)key - 323 + 1);
+			// Mouse3 is 326, so Mouse3..Mouse6 show as "Mouse 1".."Mouse 4".
+			return "Mouse " + ((int)key - 326 + 1);
 		}
 		Match match = Regex.Match(key.ToString(), "^Joystick([1-8]?)Button([0-9]+)$");
 		if (match.Success)
