@@ -34,6 +34,22 @@ namespace Host
 			Release(key); Frame();
 		}
 
+		/// <summary>Quits the game: every object is destroyed (their OnDestroy runs) and the engine starts afresh.</summary>
+		public static void Reset()
+		{
+			foreach (GameObject root in UnityEngine.Object.Live.OfType<GameObject>().Where(g => g.transform.parent == null).ToList())
+				if (root) UnityEngine.Object.DestroyImmediate(root);
+			UnityEngine.Object.FlushDestroys();
+			foreach (UnityEngine.Object o in UnityEngine.Object.Live.ToList()) UnityEngine.Object.DestroyImmediate(o);
+			MonoBehaviour.Coroutines.Clear();
+			pending.Clear(); typed = ""; Input.Held.Clear(); Input.Down.Clear(); Input.Up.Clear();
+			GUI.Boxes.Clear(); AudioSource.Played.Clear(); Exceptions.Clear();
+			Application.isFocused = true; Cursor.visible = true; Cursor.lockState = CursorLockMode.None;
+			Shader.Registered.Clear();
+			Steamworks.SteamState.Lobbies.Clear(); Steamworks.SteamState.Inboxes.Clear(); Steamworks.SteamState.Sessions.Clear();
+			BepInEx.Logging.ManualLogSource.Lines.Clear();
+		}
+
 		public static void Run(double seconds)
 		{
 			double end = Time.realtimeSinceStartupAsDouble + seconds - 1e-6;
