@@ -2,6 +2,8 @@
 using System.Collections.Generic;
 using System.Linq;
 using BepInEx.Logging;
+using BonkTogether.Core;
+using Xunit;
 using BonkTogether;
 using Host;
 using UnityEngine;
@@ -23,5 +25,27 @@ namespace Tests
 		protected static string[] Boxes => Engine.GuiBoxes.Select(b => b.text).ToArray();
 		protected static string[] Played(string source) => Engine.PlayedAudio.Where(p => p.source.name == source).Select(p => p.clip.name).ToArray();
 		protected static void Equip() { Engine.Tap(KeyCode.F2); Engine.Run(1); }
+		/// <summary>Taps the swing key and runs frames until the bat makes contact or the swing ends.</summary>
+		internal static AvatarBat Swing()
+		{
+			AvatarBat bat = Root.LocalBat;
+			int contacts = bat.Contacts;
+			Engine.Tap(KeyCode.Mouse0);
+			for (int i = 0; i < 60 && bat.Contacts == contacts; i++) Engine.Frame();
+			return bat;
+		}
+		protected static ulong Fingerprint => System.Convert.ToUInt64(Log.First(l => l.Contains("fingerprint ")).Split("fingerprint ")[1], 16);
+		protected const ulong Lobby = 900, PeerId = 76561198000000222;
+		/// <summary>Joins a lobby with one remote member who advertises this plugin, and lets discovery find them.</summary>
+		protected static void JoinWithPeer(ulong session = 5)
+		{
+			Steam.JoinLobby(Lobby, Steam.LocalUser);
+			Steam.AddMember(Lobby, PeerId);
+			Steam.SetMemberData(Lobby, PeerId, Wire.DiscoveryKey, Wire.Advertisement(session, Fingerprint));
+			Engine.Run(0.8);
+		}
+		/// <summary>Every message the local player sent to the peer so far.</summary>
+		protected static List<Message> SentToPeer() => Steam.Received(PeerId, Wire.Channel)
+			.Select(p => { Assert.True(Wire.TryDecode(p, p.Length, out Message m)); return m; }).ToList();
 	}
 }

@@ -144,7 +144,7 @@ namespace UnityEngine
 				foreach (Collider c in Physics.All(~0, QueryTriggerInteraction.Ignore))
 				{
 					if (c == this || c.transform.IsChildOf(transform.root)) continue;
-					if (Physics.Sweep(c, a, b, r, direction, length, out RaycastHit hit) && hit.distance > 0 && (first == null || hit.distance < first.Value.distance)) first = hit;
+					if (Physics.Sweep(c, a, b, r, direction, length, out RaycastHit hit) && Vector3.Dot(hit.normal, direction) < 0 && (first == null || hit.distance < first.Value.distance)) first = hit;
 				}
 				if (first == null) { transform.position += motion; break; }
 				RaycastHit stop = first.Value;
