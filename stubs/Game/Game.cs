@@ -253,11 +253,14 @@ public sealed class BasketBallManager : MonoBehaviour
 		BasketBallRB.isKinematic = holder;
 		BasketBallRB.linearVelocity = Vector3.zero;
 	}
-	/// <summary>The game's pickup: the local player touching the loose ball takes it.</summary>
+	/// <summary>The game's pickup: the local player reaching the loose ball takes it; holding it, a click starts the shooting mini-game.</summary>
 	void Update()
 	{
 		PlayerController local = NetworkSingleton<TextChannelManager>.I ? NetworkSingleton<TextChannelManager>.I.MainPlayerController : null;
-		if (!local || IsBallParented || (BasketBallInstance.transform.position - local.transform.position - Vector3.up).sqrMagnitude > 1) return;
+		if (!local) return;
+		if (IsBallParentedToMe && Input.GetKeyDown(KeyCode.Mouse0) && Host.IsBallStateBothNone) RandomizeShootingMiniGame();
+		Vector3 reach = BasketBallInstance.transform.position - local.transform.position;
+		if (IsBallParented || reach.y > 1.5f || Vector3.ProjectOnPlane(reach, Vector3.up).magnitude > 0.6f) return;
 		if (Host.ChangeBallOwner(ChangeOwnerType.ForceChange, Host.localPlayerForced)) Host.ChangeParented(true);
 	}
 	public void SetBallPosition(Vector3 position) => BasketBallInstance.transform.position = position;
