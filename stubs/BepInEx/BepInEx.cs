@@ -50,7 +50,6 @@ namespace BepInEx.Logging
 		public void LogWarning(object data) => Log(LogLevel.Warning, data);
 		public void LogError(object data) => Log(LogLevel.Error, data);
 		public void LogDebug(object data) => Log(LogLevel.Debug, data);
-		public void LogMessage(object data) => Log(LogLevel.Message, data);
 	}
 }
 
@@ -118,7 +117,6 @@ namespace BepInEx.Configuration
 	public sealed class ConfigFile
 	{
 		readonly Dictionary<string, ConfigEntryBase> entries = new Dictionary<string, ConfigEntryBase>();
-		public IEnumerable<ConfigEntryBase> Entries => entries.Values;
 		public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
 			=> Bind(section, key, defaultValue, new ConfigDescription(description));
 		public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription description)

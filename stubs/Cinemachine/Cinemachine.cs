@@ -11,7 +11,6 @@ namespace Cinemachine
 		public Vector3 RawPosition;
 		public Quaternion RawOrientation;
 		public Vector3 PositionCorrection;
-		public Vector3 CorrectedPosition => RawPosition + PositionCorrection;
 	}
 
 	public static class CinemachineCore
@@ -43,7 +42,6 @@ namespace Cinemachine
 
 	public abstract class CinemachineExtension : MonoBehaviour
 	{
-		public CinemachineVirtualCameraBase VirtualCamera => GetComponent<CinemachineVirtualCameraBase>();
 		internal void InvokePostPipelineStageCallback(CinemachineVirtualCameraBase vcam, CinemachineCore.Stage stage, ref CameraState state, float deltaTime)
 			=> PostPipelineStageCallback(vcam, stage, ref state, deltaTime);
 		protected abstract void PostPipelineStageCallback(CinemachineVirtualCameraBase vcam, CinemachineCore.Stage stage, ref CameraState state, float deltaTime);

@@ -60,7 +60,6 @@ namespace Steamworks
 		Callback(DispatchDelegate handler) { this.handler = handler; SteamState.Listeners.Add(handler); }
 		public static Callback<T> Create(DispatchDelegate handler) => new Callback<T>(handler);
 		public void Dispose() => SteamState.Listeners.Remove(handler);
-		public void Unregister() => Dispose();
 	}
 
 	public static class SteamUser

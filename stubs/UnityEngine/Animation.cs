@@ -115,14 +115,12 @@ namespace UnityEngine
 		public Avatar avatar { get; set; }
 		public bool isInitialized => avatar != null;
 		public bool isHuman => avatar && avatar.isHuman;
-		public RuntimeAnimatorController runtimeAnimatorController { get; set; }
 		readonly Dictionary<string, object> parameters = new Dictionary<string, object>();
 		public void SetBool(string name, bool value) => parameters[name] = value;
 		public bool GetBool(string name) => parameters.TryGetValue(name, out object v) && v is bool b && b;
 		public void SetTrigger(string name) => parameters[name] = true;
 		public void Play(string state) => parameters["state"] = state;
 	}
-	public class RuntimeAnimatorController : Object { }
 
 	public static class JsonUtility
 	{

@@ -68,7 +68,6 @@ namespace UnityEngine
 		}
 		public void StopCoroutine(Coroutine c) { if (c != null) c.Done = true; }
 		public void StopAllCoroutines() { foreach (Coroutine c in Coroutines) if (c.Owner == this) c.Done = true; }
-		public static void print(object message) => Debug.Log(message);
 	}
 
 	public static class Debug
@@ -82,11 +81,8 @@ namespace UnityEngine
 	public static class Time
 	{
 		public static double realtimeSinceStartupAsDouble { get; internal set; }
-		public static float realtimeSinceStartup => (float)realtimeSinceStartupAsDouble;
 		public static float time => (float)realtimeSinceStartupAsDouble;
-		public static float unscaledTime => time;
 		public static float deltaTime { get; internal set; }
-		public static float unscaledDeltaTime => deltaTime;
 		public static int frameCount { get; internal set; }
 	}
 
@@ -99,10 +95,7 @@ namespace UnityEngine
 		public static bool GetKeyDown(KeyCode key) => Down.Contains(key);
 		public static bool GetKeyUp(KeyCode key) => Up.Contains(key);
 		public static bool GetMouseButton(int button) => Held.Contains(KeyCode.Mouse0 + button);
-		public static bool GetMouseButtonDown(int button) => Down.Contains(KeyCode.Mouse0 + button);
-		public static bool GetMouseButtonUp(int button) => Up.Contains(KeyCode.Mouse0 + button);
 		public static bool anyKeyDown => Down.Count > 0;
-		public static bool anyKey => Held.Count > 0;
 	}
 
 	public static class Screen
@@ -115,7 +108,6 @@ namespace UnityEngine
 	public static class Application
 	{
 		public static bool isFocused { get; internal set; } = true;
-		public static bool isPlaying => true;
 	}
 
 	public enum CursorLockMode { None, Locked, Confined }
@@ -131,7 +123,6 @@ namespace UnityEngine
 	}
 
 	public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
-	public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
 
 	public sealed class GUIStyleState { public Color textColor; }
 	public sealed class GUIStyle

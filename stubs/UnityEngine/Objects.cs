@@ -49,8 +49,8 @@ namespace UnityEngine
 		}
 		internal virtual void Release() { destroyed = true; Live.Remove(this); }
 
-		protected virtual Object Copy() { Object copy = (Object)MemberwiseClone(); copy.Register(); return copy; }
-		internal void Register() { id = ++nextId; destroyed = false; Live.Add(this); }
+		/// <summary>A shallow copy with its own identity; assets that hold arrays copy those too.</summary>
+		internal virtual Object Copy() { Object copy = (Object)MemberwiseClone(); copy.id = ++nextId; copy.destroyed = false; Live.Add(copy); return copy; }
 		public static T Instantiate<T>(T original) where T : Object => (T)Clone(original, null, false);
 		public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Clone(original, parent, false);
 		public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => (T)Clone(original, parent, worldPositionStays);
@@ -178,14 +178,14 @@ namespace UnityEngine
 		}
 		static GameObject CopyObject(GameObject original, Dictionary<Object, Object> map)
 		{
-			GameObject copy = (GameObject)original.MemberwiseCloneObject();
+			GameObject copy = (GameObject)original.Copy();
 			map[original] = copy;
 			var list = new List<Component>();
 			typeof(GameObject).GetField(nameof(components), BindingFlags.Instance | BindingFlags.NonPublic).SetValue(copy, list);
 			foreach (Component c in original.components)
 			{
 				if (!c) continue;
-				Component cc = (Component)c.MemberwiseCloneObject();
+				Component cc = (Component)c.Copy();
 				if (cc is MonoBehaviour mb) mb.ResetLifecycle();
 				map[c] = cc;
 				list.Add(cc);
@@ -221,17 +221,6 @@ namespace UnityEngine
 						field.SetValue(o, copy);
 					}
 				}
-		}
-	}
-
-	public static class ObjectCopy
-	{
-		static readonly MethodInfo clone = typeof(object).GetMethod("MemberwiseClone", BindingFlags.Instance | BindingFlags.NonPublic);
-		internal static object MemberwiseCloneObject(this Object o)
-		{
-			Object copy = (Object)clone.Invoke(o, null);
-			copy.Register();
-			return copy;
 		}
 	}
 
@@ -316,10 +305,6 @@ namespace UnityEngine
 			return t;
 		}
 		public bool IsChildOf(Transform p) { for (Transform t = this; t != null; t = t.parent_) if (t == p) return true; return false; }
-		public int GetSiblingIndex() => parent_ == null ? 0 : parent_.children.IndexOf(this);
-		public void SetAsLastSibling() { if (parent_ != null) { parent_.children.Remove(this); parent_.children.Add(this); } }
-		public void SetAsFirstSibling() { if (parent_ != null) { parent_.children.Remove(this); parent_.children.Insert(0, this); } }
-		public void SetSiblingIndex(int i) { if (parent_ != null) { parent_.children.Remove(this); parent_.children.Insert(Math.Min(i, parent_.children.Count), this); } }
 		public IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
 
 		public Vector3 localPosition { get => GetLocal(); set => SetLocal(value); }
@@ -328,7 +313,6 @@ namespace UnityEngine
 		internal virtual Vector3 GetScale() => scale;
 		public Quaternion localRotation { get => localRot; set => localRot = Quaternion.Normalize(value); }
 		public Vector3 localScale { get => GetScale(); set => scale = value; }
-		public Vector3 localEulerAngles { get => localRot.eulerAngles; set => localRotation = Quaternion.Euler(value); }
 		public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
 		public Matrix4x4 localToWorldMatrix => parent_ == null ? Matrix4x4.TRS(localPosition, localRot, localScale) : parent_.localToWorldMatrix * Matrix4x4.TRS(localPosition, localRot, localScale);
 		public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
@@ -344,7 +328,6 @@ namespace UnityEngine
 		}
 		public Vector3 lossyScale => parent_ == null ? localScale : Vector3.Scale(parent_.lossyScale, localScale);
 		public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
-		public void SetLocalPositionAndRotation(Vector3 p, Quaternion r) { localPosition = p; localRotation = r; }
 		public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
 		public Vector3 right { get => rotation * Vector3.right; set => rotation = Quaternion.FromToRotation(Vector3.right, value); }
 		public Vector3 up { get => rotation * Vector3.up; set => rotation = Quaternion.FromToRotation(Vector3.up, value); }
@@ -353,8 +336,6 @@ namespace UnityEngine
 		public Vector3 InverseTransformPoint(Vector3 p) => worldToLocalMatrix.MultiplyPoint3x4(p);
 		public Vector3 TransformDirection(Vector3 d) => rotation * d;
 		public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
-		public Vector3 TransformVector(Vector3 v) => localToWorldMatrix.MultiplyVector(v);
-		public Vector3 InverseTransformVector(Vector3 v) => worldToLocalMatrix.MultiplyVector(v);
 		public void Rotate(Vector3 euler, Space space = Space.Self)
 		{
 			if (space == Space.Self) localRotation = localRot * Quaternion.Euler(euler);

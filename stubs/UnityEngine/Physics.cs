@@ -24,7 +24,6 @@ namespace UnityEngine
 	{
 		public bool enabled { get; set; } = true;
 		public bool isTrigger { get; set; }
-		public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
 		/// <summary>The nearest point of the solid; a point inside is its own answer.</summary>
 		internal abstract Vector3 Closest(Vector3 point);
 		public abstract Bounds bounds { get; }
@@ -165,7 +164,6 @@ namespace UnityEngine
 		public Vector3 velocity { get => linearVelocity; set => linearVelocity = value; }
 		public Vector3 angularVelocity { get; set; }
 		public bool isKinematic { get; set; }
-		public bool useGravity { get; set; } = true;
 		public Vector3 position { get => transform.position; set => transform.position = value; }
 	}
 

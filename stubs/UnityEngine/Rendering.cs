@@ -29,20 +29,16 @@ namespace UnityEngine
 			properties = new Dictionary<string, object>(source.properties);
 			keywords = new HashSet<string>(source.keywords);
 		}
-		/// <summary>The properties the shader declares, set up by whoever builds the material.</summary>
-		public void Declare(string property, object value) => properties[property] = value;
 		public bool HasProperty(string property) => properties.ContainsKey(property);
 		public void SetFloat(string property, float value) => properties[property] = value;
-		public float GetFloat(string property) => properties.TryGetValue(property, out object v) && v is float f ? f : 0;
 		public void SetColor(string property, Color value) => properties[property] = value;
 		public Color GetColor(string property) => properties.TryGetValue(property, out object v) && v is Color c ? c : default;
 		public void SetTexture(string property, Texture value) => properties[property] = value;
-		public Texture GetTexture(string property) => properties.TryGetValue(property, out object v) ? v as Texture : null;
 		public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
 		public void SetOverrideTag(string tag, string value) { }
 		public void EnableKeyword(string keyword) => keywords.Add(keyword);
 		public void SetShaderPassEnabled(string pass, bool enabled) { }
-		protected override Object Copy() => new Material(this);
+		internal override Object Copy() => new Material(this);
 	}
 
 	public sealed class MaterialPropertyBlock
@@ -65,18 +61,14 @@ namespace UnityEngine
 			this.width = width; this.height = height; pixels = new Color32[width * height];
 		}
 		public FilterMode filterMode { get; set; }
-		public TextureWrapMode wrapMode { get; set; }
 		static Texture2D white;
 		public static Texture2D whiteTexture { get { if (!white) { white = new Texture2D(4, 4); white.SetPixels32(Enumerable.Repeat(new Color32(255, 255, 255, 255), 16).ToArray()); } return white; } }
-		public void SetPixel(int x, int y, Color c) => pixels[y * width + x] = c;
-		public Color GetPixel(int x, int y) => pixels[y * width + x];
 		public void SetPixels32(Color32[] values) => pixels = (Color32[])values.Clone();
 		public void SetPixels(Color[] values) => pixels = values.Select(c => (Color32)c).ToArray();
 		public void Apply() { }
 		public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
 	}
 	public enum FilterMode { Point, Bilinear, Trilinear }
-	public enum TextureWrapMode { Repeat, Clamp }
 
 	public enum SpriteMeshType { FullRect, Tight }
 	public sealed class Sprite : Object
@@ -109,7 +101,6 @@ namespace UnityEngine
 		public Vector3[] normals { get => (Vector3[])normals_.Clone(); set => normals_ = (Vector3[])value.Clone(); }
 		public int[] triangles { get => (int[])indices.Clone(); set => indices = (int[])value.Clone(); }
 		public int vertexCount => positions.Length;
-		public bool isReadable => true;
 		public void MarkDynamic() { }
 		public void Clear() { positions = new Vector3[0]; normals_ = new Vector3[0]; indices = new int[0]; colors = new Color[0]; uv = new Vector2[0]; }
 		public void RecalculateBounds()
@@ -150,9 +141,9 @@ namespace UnityEngine
 			for (int i = 0; i < positions.Length && i * 12 + 12 <= bytes.Length; i++)
 				positions[i] = new Vector3(BitConverter.ToSingle(bytes, i * 12), BitConverter.ToSingle(bytes, i * 12 + 4), BitConverter.ToSingle(bytes, i * 12 + 8));
 		}
-		protected override Object Copy()
+		internal override Object Copy()
 		{
-			Mesh copy = (Mesh)ObjectCopy.MemberwiseCloneObject(this);
+			Mesh copy = (Mesh)base.Copy();
 			copy.positions = (Vector3[])positions.Clone(); copy.normals_ = (Vector3[])normals_.Clone(); copy.indices = (int[])indices.Clone();
 			return copy;
 		}

@@ -89,7 +89,6 @@ namespace UnityEngine
 	{
 		public RenderMode renderMode { get; set; }
 		public int sortingOrder { get; set; }
-		public bool overrideSorting { get; set; }
 		public bool isRootCanvas => transform.parent == null || !transform.parent.GetComponentInParent<Canvas>();
 		public float scaleFactor
 		{
@@ -121,7 +120,6 @@ namespace UnityEngine.Events
 	{
 		readonly List<UnityAction> listeners = new List<UnityAction>();
 		public void AddListener(UnityAction action) => listeners.Add(action);
-		public void RemoveListener(UnityAction action) => listeners.Remove(action);
 		public void RemoveAllListeners() => listeners.Clear();
 		public void Invoke() { foreach (UnityAction a in listeners.ToArray()) a(); }
 	}
@@ -163,7 +161,6 @@ namespace UnityEngine.UI
 		internal readonly List<Color32> Colors = new List<Color32>();
 		internal readonly List<int> Indices = new List<int>();
 		public int currentVertCount => Positions.Count;
-		public int currentIndexCount => Indices.Count;
 		public void Clear() { Positions.Clear(); Colors.Clear(); Indices.Clear(); }
 		public void AddVert(Vector3 position, Color32 color, Vector4 uv0) { Positions.Add(position); Colors.Add(color); }
 		public void AddTriangle(int a, int b, int c) { Indices.Add(a); Indices.Add(b); Indices.Add(c); }
@@ -183,7 +180,6 @@ namespace UnityEngine.UI
 		public VertexHelper Vertices { get; } = new VertexHelper();
 		protected Graphic() { SetVerticesDirty(); }
 		public virtual void SetVerticesDirty() { if (!dirty.Contains(this)) dirty.Add(this); }
-		public virtual void SetAllDirty() => SetVerticesDirty();
 		protected virtual void OnPopulateMesh(VertexHelper vh)
 		{
 			vh.Clear();
@@ -273,8 +269,6 @@ namespace UnityEngine.UI
 	{
 		public float preferredWidth { get; set; } = -1;
 		public float preferredHeight { get; set; } = -1;
-		public float minWidth { get; set; } = -1;
-		public float minHeight { get; set; } = -1;
 	}
 	public class ContentSizeFitter : UIBehaviour
 	{
@@ -285,9 +279,7 @@ namespace UnityEngine.UI
 	public abstract class LayoutGroup : UIBehaviour { }
 	public class HorizontalLayoutGroup : LayoutGroup
 	{
-		public bool childControlWidth { get; set; } = true;
 		public bool childControlHeight { get; set; } = true;
-		public bool childForceExpandWidth { get; set; } = true;
 		public bool childForceExpandHeight { get; set; } = true;
 	}
 
