@@ -33,12 +33,14 @@ namespace Tests
 			Vector3 point = bench.GetComponent<Collider>().ClosestPoint(bat.GripCenter);
 			Assert.Contains(Object.FindObjectsByType<MeshFilter>(FindObjectsSortMode.None), f => f.name == "Dust" && Vector3.Distance(f.transform.position, point) < 0.6f);
 			Assert.Contains(Resources.FindObjectsOfTypeAll<Material>(), m => m.name == "Bonk Together surface fragments" && m.GetColor("_Color_1") == Blue);
-			Message hit = SentToPeer().Single(m => m.Kind == MessageKind.Hit);
+			Engine.Run(0.15);
+			Assert.Equal(Vector3.zero, MonoSingleton<MainSceneManager>.I.PlayerVCamera.State.PositionCorrection);
+			var sent = SentToPeer();
+			Message hit = sent.Single(m => m.Kind == MessageKind.Hit);
 			Assert.Equal(1, hit.SurfaceKind);
 			Assert.Equal(new SurfaceLook { Color = Blue }.Packed, hit.SurfaceColor);
 			Assert.False(hit.PlayerHit);
-			Engine.Run(0.15);
-			Assert.Equal(Vector3.zero, MonoSingleton<MainSceneManager>.I.PlayerVCamera.State.PositionCorrection);
+			Assert.True(sent.Count(m => m.Kind == MessageKind.Snapshot && m.Rebounded && m.Swing == hit.Swing) >= 2);
 			Engine.Run(1);
 			Engine.Tap(KeyCode.C);
 			Assert.Contains("1</color> Bonks", Group("Session counter").GetComponentInChildren<TextMeshProUGUI>().text);
