@@ -13,8 +13,6 @@ namespace Tests
 		static void Overhead() { Engine.Press(KeyCode.Mouse0); Engine.Run(0.3); Engine.Release(KeyCode.Mouse0); Engine.Run(0.35); }
 		static BasketballHostManager Host => MonoSingleton<MainSceneManager>.I.GetComponent<BasketballHostManager>();
 		static int Priority => MonoSingleton<MainSceneManager>.I.BasketCamera.Priority;
-		uint serial;
-		void FromPeer(Message m) { m.Session = 5; m.Asset = Fingerprint; m.Serial = ++serial; Steam.SendAs(PeerId, Wire.Encode(m), Wire.Channel); }
 
 		[Fact]
 		public void OverheadOnTheUmbrellaLaunchesOnlyTheLocalPlayerAboutTheLaunchDistance()

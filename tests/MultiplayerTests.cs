@@ -10,15 +10,6 @@ namespace Tests
 {
 	public class MultiplayerTests : PluginTest
 	{
-		const ulong PeerSession = 5;
-		uint serial;
-		/// <summary>A packet from the peer, stamped with its session, the shared asset and the next serial.</summary>
-		void FromPeer(Message m, ulong from = PeerId, ulong session = PeerSession)
-		{
-			m.Session = session; m.Asset = Fingerprint; m.Serial = ++serial;
-			byte[] packet = Wire.Encode(m);
-			Steam.SendAs(from, packet, Wire.Channel);
-		}
 		static Message Snapshot(bool equipped = true, bool left = false, byte tape = 1, uint swing = 0) => new Message { Kind = MessageKind.Snapshot, Equipped = equipped, LeftHanded = left, Tape = tape, Swing = swing, AgeMs = swing == 0 ? 0 : 3000 };
 		static Message SwingFrom(uint swing) => new Message { Kind = MessageKind.Swing, Equipped = true, Swing = swing, Tape = 1 };
 		static PeerNetwork Network => Root.Network;

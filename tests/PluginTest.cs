@@ -35,9 +35,16 @@ namespace Tests
 			return bat;
 		}
 		protected static ulong Fingerprint => System.Convert.ToUInt64(Log.First(l => l.Contains("fingerprint ")).Split("fingerprint ")[1], 16);
-		protected const ulong Lobby = 900, PeerId = 76561198000000222;
+		protected const ulong Lobby = 900, PeerId = 76561198000000222, PeerSession = 5;
+		protected uint serial;
+		/// <summary>A packet from the peer, stamped with its session, the shared asset and the next serial.</summary>
+		protected void FromPeer(Message m, ulong from = PeerId, ulong session = PeerSession)
+		{
+			m.Session = session; m.Asset = Fingerprint; m.Serial = ++serial;
+			Steam.SendAs(from, Wire.Encode(m), Wire.Channel);
+		}
 		/// <summary>Joins a lobby with one remote member who advertises this plugin, and lets discovery find them.</summary>
-		protected static void JoinWithPeer(ulong session = 5)
+		protected static void JoinWithPeer(ulong session = PeerSession)
 		{
 			Steam.JoinLobby(Lobby, Steam.LocalUser);
 			Steam.AddMember(Lobby, PeerId);

@@ -19,8 +19,6 @@ namespace Tests
 		static TMP_Text Text(NPCTextController npc) => (TMP_Text)AccessTools.Field(typeof(NPCTextController), "_textBubble").GetValue(npc);
 		static float Duration(NPCTextController npc) => (float)AccessTools.Field(typeof(NPCTextController), "_currentDuration").GetValue(npc);
 		static string Dialogue(string cook) => "{\"Librarian\":[\"Shh.\"],\"Cook\":[" + cook + "],\"Camper\":[\"Hey.\"],\"Fisher\":[\"Fish.\"],\"Yoga\":[\"Breathe.\"],\"PumpkinBoy\":[\"Boo.\"]}";
-		uint serial;
-		void FromPeer(Message m) { m.Session = 5; m.Asset = Fingerprint; m.Serial = ++serial; Steam.SendAs(PeerId, Wire.Encode(m), Wire.Channel); }
 
 		[Fact]
 		public void HitNpcSaysALineFromTheDialogueBesideThePluginThenRestores()
