@@ -80,7 +80,7 @@ namespace Tests
 			MeshRenderer Box(Vector3 size) => World.Scenery("Crate", new Vector3(0, 5, 0), size, Blue).GetComponent<MeshRenderer>();
 			var scenery = new SceneryResponse();
 			MeshRenderer baked = Box(Vector3.one); baked.lightmapIndex = 3;
-			MeshRenderer grouped = Box(Vector3.one); grouped.transform.SetParent(new GameObject("Group", typeof(LODGroup)).transform);
+			MeshRenderer grouped = Box(Vector3.one); grouped.transform.SetParent(new GameObject("Group", typeof(LODGroup)).transform, true);
 			Assert.False(scenery.Hit(baked, Vector3.up, 0));
 			Assert.False(scenery.Hit(grouped, Vector3.up, 0));
 			Assert.False(scenery.Hit(Box(Vector3.one * 20), Vector3.up, 0));

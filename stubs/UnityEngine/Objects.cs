@@ -11,7 +11,6 @@ namespace UnityEngine
 {
 	[Flags] public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
 	public enum FindObjectsSortMode { None, InstanceID }
-	public enum FindObjectsInactive { Exclude, Include }
 
 	public class Object
 	{
@@ -34,7 +33,6 @@ namespace UnityEngine
 		public static implicit operator bool(Object o) => Alive(o);
 
 		public static void Destroy(Object o) { if (Alive(o) && !pendingDestroy.Contains(o)) pendingDestroy.Add(o); }
-		public static void Destroy(Object o, float delay) => Destroy(o);
 		public static void DestroyImmediate(Object o) { if (Alive(o)) o.Release(); }
 		public static void DontDestroyOnLoad(Object o) { }
 		/// <summary>The end of the frame: objects passed to Destroy go now.</summary>
@@ -51,38 +49,21 @@ namespace UnityEngine
 
 		/// <summary>A shallow copy with its own identity; assets that hold arrays copy those too.</summary>
 		internal virtual Object Copy() { Object copy = (Object)MemberwiseClone(); copy.id = ++nextId; copy.destroyed = false; Live.Add(copy); return copy; }
-		public static T Instantiate<T>(T original) where T : Object => (T)Clone(original, null, false);
-		public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Clone(original, parent, false);
-		public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => (T)Clone(original, parent, worldPositionStays);
-		public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
+		/// <summary>A GameObject is copied with its hierarchy and components; any other object is copied alone.</summary>
+		public static T Instantiate<T>(T original) where T : Object
 		{
-			T copy = (T)Clone(original, null, false);
-			Transform t = copy is GameObject g ? g.transform : copy is Component c ? c.transform : null;
-			t?.SetPositionAndRotation(position, rotation);
-			return copy;
-		}
-		public static Object Instantiate(Object original) => Clone(original, null, false);
-		static Object Clone(Object original, Transform parent, bool stays)
-		{
-			if (original is GameObject go) return GameObject.CloneTree(go, parent, stays);
-			if (original is Component c)
-			{
-				GameObject copy = GameObject.CloneTree(c.gameObject, parent, stays, out var map);
-				return map[c];
-			}
+			if (original is GameObject go) return (T)(Object)GameObject.CloneTree(go, null, false);
 			Object plain = original.Copy();
 			plain.name = original.name + "(Clone)";
-			return plain;
+			return (T)plain;
 		}
+		public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object
+			=> (T)(Object)GameObject.CloneTree((GameObject)(Object)original, parent, worldPositionStays);
 
-		static bool Visible(Object o, FindObjectsInactive inactive)
-			=> o is Component c ? inactive == FindObjectsInactive.Include || (c.gameObject.activeInHierarchy && (c is not Behaviour b || b.enabled)) : o is not GameObject g || inactive == FindObjectsInactive.Include || g.activeInHierarchy;
-		public static T[] FindObjectsByType<T>(FindObjectsSortMode mode) where T : Object => FindObjectsByType<T>(FindObjectsInactive.Exclude, mode);
-		public static T[] FindObjectsByType<T>(FindObjectsInactive inactive, FindObjectsSortMode mode) where T : Object
-			=> Live.OfType<T>().Where(o => o && Visible(o, inactive)).ToArray();
+		/// <summary>Live objects on active objects, behaviours enabled.</summary>
+		public static T[] FindObjectsByType<T>(FindObjectsSortMode mode) where T : Object
+			=> Live.OfType<T>().Where(o => o && (o is Component c ? c.gameObject.activeInHierarchy && (c is not Behaviour b || b.enabled) : o is not GameObject g || g.activeInHierarchy)).ToArray();
 		public static T FindFirstObjectByType<T>() where T : Object => FindObjectsByType<T>(FindObjectsSortMode.None).FirstOrDefault();
-		public static T FindFirstObjectByType<T>(FindObjectsInactive inactive) where T : Object => FindObjectsByType<T>(inactive, FindObjectsSortMode.None).FirstOrDefault();
-		public static T FindObjectOfType<T>() where T : Object => FindFirstObjectByType<T>();
 	}
 
 	public static class Resources
@@ -90,10 +71,7 @@ namespace UnityEngine
 		public static T[] FindObjectsOfTypeAll<T>() where T : Object => Object.Live.OfType<T>().Where(o => o).ToArray();
 	}
 
-	public class ScriptableObject : Object
-	{
-		public static T CreateInstance<T>() where T : ScriptableObject, new() => new T();
-	}
+	public class ScriptableObject : Object { }
 
 	public sealed class GameObject : Object
 	{
@@ -129,19 +107,6 @@ namespace UnityEngine
 		public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
 		public Component AddComponent(Type type)
 		{
-			if (type == typeof(RectTransform) && transform is not RectTransform)
-			{
-				RectTransform rect = new RectTransform();
-				rect.CopyPose(transform);
-				components.Remove(transform);
-				components.Insert(0, rect);
-				rect.gameObject = this;
-				transform.Release();
-				transform = rect;
-				return rect;
-			}
-			foreach (RequireComponent need in type.GetCustomAttributes<RequireComponent>(true))
-				foreach (Type required in need.Types) if (required != null && GetComponent(required) == null) AddComponent(required);
 			Component c = (Component)Activator.CreateInstance(type, true);
 			Attach(c);
 			if (c is MonoBehaviour m && activeInHierarchy) m.RunAwake();
@@ -149,7 +114,6 @@ namespace UnityEngine
 		}
 		public T GetComponent<T>() => (T)(object)GetComponent(typeof(T));
 		public Component GetComponent(Type type) => components.FirstOrDefault(c => c && type.IsInstanceOfType(c));
-		public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null && !(component is Object o && !o); }
 		public T[] GetComponents<T>() => components.Where(c => c && c is T).Cast<T>().ToArray();
 		public T GetComponentInChildren<T>(bool includeInactive = false) => transform.GetComponentInChildren<T>(includeInactive);
 		public T[] GetComponentsInChildren<T>(bool includeInactive = false) => transform.GetComponentsInChildren<T>(includeInactive);
@@ -163,14 +127,13 @@ namespace UnityEngine
 			base.Release();
 		}
 
-		internal static GameObject CloneTree(GameObject original, Transform parent, bool stays) => CloneTree(original, parent, stays, out _);
-		internal static GameObject CloneTree(GameObject original, Transform parent, bool stays, out Dictionary<Object, Object> map)
+		internal static GameObject CloneTree(GameObject original, Transform parent, bool stays)
 		{
-			map = new Dictionary<Object, Object>();
+			var map = new Dictionary<Object, Object>();
 			GameObject copy = CopyObject(original, map);
 			copy.name = original.name + "(Clone)";
 			foreach (Object o in map.Values) Remap(o, map);
-			copy.transform.parent = null;
+			copy.transform.parent_ = null;
 			if (parent != null) copy.transform.SetParent(parent, stays);
 			else { copy.transform.localPosition = original.transform.position; copy.transform.localRotation = original.transform.rotation; }
 			if (copy.activeInHierarchy) foreach (Transform t in copy.transform.GetComponentsInChildren<Transform>()) t.gameObject.Wake();
@@ -195,7 +158,7 @@ namespace UnityEngine
 			foreach (Transform child in original.transform.children)
 			{
 				GameObject childCopy = CopyObject(child.gameObject, map);
-				childCopy.transform.parent = copy.transform;
+				childCopy.transform.parent_ = copy.transform;
 				copy.transform.children.Add(childCopy.transform);
 			}
 			return copy;
@@ -233,7 +196,6 @@ namespace UnityEngine
 		public bool CompareTag(string t) => gameObject.CompareTag(t);
 		public T GetComponent<T>() => gameObject.GetComponent<T>();
 		public Component GetComponent(Type type) => gameObject.GetComponent(type);
-		public bool TryGetComponent<T>(out T component) => gameObject.TryGetComponent(out component);
 		public T[] GetComponents<T>() => gameObject.GetComponents<T>();
 		public T GetComponentInChildren<T>(bool includeInactive = false) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
 		public T[] GetComponentsInChildren<T>(bool includeInactive = false)
@@ -263,21 +225,13 @@ namespace UnityEngine
 		}
 	}
 
-	public class Transform : Component, IEnumerable
+	public class Transform : Component
 	{
 		internal Transform parent_;
 		internal List<Transform> children = new List<Transform>();
 		Vector3 localPos, scale = Vector3.one;
 		Quaternion localRot = Quaternion.identity;
-		internal void CopyPose(Transform other)
-		{
-			parent_ = other.parent_; children = other.children;
-			localPos = other.localPos; localRot = other.localRot; scale = other.scale;
-			foreach (Transform c in children) c.parent_ = this;
-			if (parent_ != null) parent_.children[parent_.children.IndexOf(other)] = this;
-		}
-		public Transform parent { get => parent_; set => SetParent(value, true); }
-		public void SetParent(Transform p) => SetParent(p, true);
+		public Transform parent => parent_;
 		public void SetParent(Transform p, bool worldPositionStays)
 		{
 			Vector3 pos = position, s = lossyScale; Quaternion rot = rotation;
@@ -305,7 +259,6 @@ namespace UnityEngine
 			return t;
 		}
 		public bool IsChildOf(Transform p) { for (Transform t = this; t != null; t = t.parent_) if (t == p) return true; return false; }
-		public IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
 
 		public Vector3 localPosition { get => GetLocal(); set => SetLocal(value); }
 		internal virtual Vector3 GetLocal() => localPos;
@@ -313,7 +266,6 @@ namespace UnityEngine
 		internal virtual Vector3 GetScale() => scale;
 		public Quaternion localRotation { get => localRot; set => localRot = Quaternion.Normalize(value); }
 		public Vector3 localScale { get => GetScale(); set => scale = value; }
-		public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
 		public Matrix4x4 localToWorldMatrix => parent_ == null ? Matrix4x4.TRS(localPosition, localRot, localScale) : parent_.localToWorldMatrix * Matrix4x4.TRS(localPosition, localRot, localScale);
 		public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
 		public Vector3 position
@@ -328,9 +280,9 @@ namespace UnityEngine
 		}
 		public Vector3 lossyScale => parent_ == null ? localScale : Vector3.Scale(parent_.lossyScale, localScale);
 		public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
-		public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
-		public Vector3 right { get => rotation * Vector3.right; set => rotation = Quaternion.FromToRotation(Vector3.right, value); }
-		public Vector3 up { get => rotation * Vector3.up; set => rotation = Quaternion.FromToRotation(Vector3.up, value); }
+		public Vector3 forward => rotation * Vector3.forward;
+		public Vector3 right => rotation * Vector3.right;
+		public Vector3 up => rotation * Vector3.up;
 		public Vector3 TransformPoint(Vector3 p) => localToWorldMatrix.MultiplyPoint3x4(p);
 		public Vector3 TransformPoint(float x, float y, float z) => TransformPoint(new Vector3(x, y, z));
 		public Vector3 InverseTransformPoint(Vector3 p) => worldToLocalMatrix.MultiplyPoint3x4(p);
@@ -341,20 +293,9 @@ namespace UnityEngine
 			if (space == Space.Self) localRotation = localRot * Quaternion.Euler(euler);
 			else rotation = Quaternion.Euler(euler) * rotation;
 		}
-		public void Rotate(float x, float y, float z) => Rotate(new Vector3(x, y, z));
-		public void LookAt(Vector3 target) => LookAt(target, Vector3.up);
-		public void LookAt(Vector3 target, Vector3 worldUp) { if (target != position) rotation = Quaternion.LookRotation(target - position, worldUp); }
-		public void LookAt(Transform target) => LookAt(target.position);
+		public void LookAt(Vector3 target) { if (target != position) rotation = Quaternion.LookRotation(target - position, Vector3.up); }
 	}
 	public enum Space { World, Self }
-
-	[AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
-	public sealed class RequireComponent : Attribute
-	{
-		public Type[] Types;
-		public RequireComponent(Type a) { Types = new[] { a }; }
-		public RequireComponent(Type a, Type b) { Types = new[] { a, b }; }
-	}
 
 	[AttributeUsage(AttributeTargets.Class)]
 	public sealed class DefaultExecutionOrder : Attribute
