@@ -32,7 +32,7 @@ namespace Tests
 		public void OpeningTakesTheGameLockAndEveryCloseGivesItBack()
 		{
 			var gamePanel = new GameObject("Game panel");
-			Tasks.Panel = gamePanel; Tasks.PanelType = ClosePanelType.None;
+			Tasks.Panel = gamePanel; Tasks.PanelType = default;
 			Cursor.lockState = CursorLockMode.Locked; Cursor.visible = false;
 			Engine.Press(KeyCode.Mouse0); Engine.Run(0.4);
 			Assert.True(Root.LocalBat.Preparing);
@@ -59,7 +59,7 @@ namespace Tests
 				close();
 				Engine.Frame();
 				Assert.False(Settings.Open);
-				Assert.Equal((gamePanel, ClosePanelType.None, LockState.Normal), (Tasks.Panel, Tasks.PanelType, Tasks.LockState));
+				Assert.Equal((gamePanel, default(ClosePanelType), LockState.Normal), (Tasks.Panel, Tasks.PanelType, Tasks.LockState));
 				Assert.Equal((CursorLockMode.Locked, false), (Cursor.lockState, Cursor.visible));
 			}
 			Engine.Press(KeyCode.Escape); Engine.Frame();

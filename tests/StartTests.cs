@@ -52,7 +52,7 @@ namespace Tests
 			Assert.Contains("Close the menu to use the bat", Boxes);
 			Engine.Tap(KeyCode.F2);
 			MonoSingleton<TaskManager>.I.SetLockState(LockState.Normal);
-			MonoSingleton<InventoryManager>.I.SelectedOtherType = ShopItemType.UMBRELLA;
+			MonoSingleton<InventoryManager>.I.SelectedOtherType = (ShopItemType)1;
 			Engine.Tap(KeyCode.F2);
 			Assert.Contains("Put away the item in your hand", Boxes);
 			Assert.Null(Root.LocalBat);

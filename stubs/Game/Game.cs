@@ -13,13 +13,13 @@ using UnityEngine;
 using UnityEngine.UI;
 
 public enum LockState { None_Free = 0, Normal = 0, UI = 1 }
-public enum ClosePanelType { None, RightClick }
-public enum ShopItemType { NONE, UMBRELLA, BALLOON }
-public enum AnimationState { NONE, TOSSING_GORILLA_BATTING }
-public enum MovementState { IDLE, WALK, RUN, SWIM }
+public enum ClosePanelType { RightClick = 1 }
+public enum ShopItemType { NONE }
+public enum AnimationState { TOSSING_GORILLA_BATTING = 1 }
+public enum MovementState { IDLE, WALK, RUN }
 public enum BallStateEnum { None, ChargingUp, ContactTime, DRIBBLE, SHOT }
-public enum ChangeOwnerType { ForceChange, Freeze, Release }
-public enum OutfitType { HAT, BACKPACK }
+public enum ChangeOwnerType { ForceChange, Freeze }
+public enum OutfitType { BACKPACK }
 public enum NPCType { Librarian, Cook, Camper, Fisher }
 
 public abstract class MonoSingleton<T> : MonoBehaviour where T : MonoSingleton<T>
@@ -44,7 +44,7 @@ public abstract class ScriptableSingleton<T> : ScriptableObject where T : Script
 
 public sealed class GameSettings : ScriptableSingleton<GameSettings>
 {
-	public float FallAcceleration = 20, BounceMovement = 14, FallSpeed = 18, Gravity = 20;
+	public float FallAcceleration = 20, BounceMovement = 14, FallSpeed = 18;
 }
 
 public sealed class TaskManager : MonoSingleton<TaskManager>
@@ -137,9 +137,8 @@ public sealed class PlayerMovementController : MonoBehaviour
 {
 	public bool IsSwim, IsStair, IsAnimation;
 	public MovementState MovementState = MovementState.IDLE;
-	public AnimationState PlayerAnimationState = AnimationState.NONE;
+	public AnimationState PlayerAnimationState;
 	public float SpeedY;
-	public Vector3 Velocity;
 	[SerializeField] private bool _isBounceMove;
 	[SerializeField] private CharacterController _controller;
 	public bool IsNotReadyForUI() => IsAnimation || IsSwim;
@@ -152,7 +151,7 @@ public sealed class PlayerMovementController : MonoBehaviour
 		GameSettings settings = ScriptableSingleton<GameSettings>.I;
 		if (_isBounceMove) { SpeedY = settings.BounceMovement; _isBounceMove = false; }
 		SpeedY = Mathf.Max(SpeedY - settings.FallAcceleration * Time.deltaTime, -settings.FallSpeed);
-		CollisionFlags flags = _controller.Move((Velocity + Vector3.up * SpeedY) * Time.deltaTime);
+		CollisionFlags flags = _controller.Move(Vector3.up * (SpeedY * Time.deltaTime));
 		if ((flags & CollisionFlags.Below) != 0 && SpeedY < 0) SpeedY = 0;
 	}
 }
