@@ -13,7 +13,6 @@ namespace Host
 		public const float FrameTime = 1 / 60f;
 		/// <summary>Work the engine does after LateUpdate each frame (camera pipeline, UI rebuilds).</summary>
 		public static event Action AfterLateUpdate;
-		public static readonly List<Exception> Exceptions = new List<Exception>();
 		static readonly List<(KeyCode key, bool down)> pending = new List<(KeyCode, bool)>();
 		static string typed = "";
 
@@ -43,7 +42,7 @@ namespace Host
 			foreach (UnityEngine.Object o in UnityEngine.Object.Live.ToList()) UnityEngine.Object.DestroyImmediate(o);
 			MonoBehaviour.Coroutines.Clear();
 			pending.Clear(); typed = ""; Input.Held.Clear(); Input.Down.Clear(); Input.Up.Clear();
-			GUI.Boxes.Clear(); AudioSource.Played.Clear(); Exceptions.Clear();
+			GUI.Boxes.Clear(); AudioSource.Played.Clear();
 			Application.isFocused = true; Cursor.visible = true; Cursor.lockState = CursorLockMode.None;
 			Shader.Registered.Clear();
 			Steamworks.SteamState.Lobbies.Clear(); Steamworks.SteamState.Inboxes.Clear(); Steamworks.SteamState.Sessions.Clear();

@@ -119,7 +119,6 @@ namespace UnityEngine
 		public void SetBool(string name, bool value) => parameters[name] = value;
 		public bool GetBool(string name) => parameters.TryGetValue(name, out object v) && v is bool b && b;
 		public void SetTrigger(string name) => parameters[name] = true;
-		public void Play(string state) => parameters["state"] = state;
 	}
 
 	public static class JsonUtility

@@ -8,11 +8,8 @@ namespace UnityEngine
 	{
 		float[] data = new float[0];
 		public int samples => data.Length;
-		public int channels { get; private set; }
-		public int frequency { get; private set; }
-		public float length => frequency > 0 ? samples / (float)frequency : 0;
 		public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
-			=> new AudioClip { name = name, data = new float[lengthSamples * channels], channels = channels, frequency = frequency };
+			=> new AudioClip { name = name, data = new float[lengthSamples * channels] };
 		public bool SetData(float[] values, int offset) { Array.Copy(values, 0, data, offset, Math.Min(values.Length, data.Length - offset)); return true; }
 		public bool GetData(float[] values, int offset) { Array.Copy(data, offset, values, 0, Math.Min(values.Length, data.Length - offset)); return true; }
 	}
@@ -30,8 +27,6 @@ namespace UnityEngine
 		public float minDistance { get; set; } = 1;
 		public float maxDistance { get; set; } = 500;
 		public float pitch { get; set; } = 1;
-		public float volume { get; set; } = 1;
-		public AudioClip clip { get; set; }
 		public void PlayOneShot(AudioClip clip, float volumeScale = 1) => Played.Add((this, clip, volumeScale));
 	}
 }

@@ -72,10 +72,7 @@ namespace UnityEngine
 
 	public static class Debug
 	{
-		public static void Log(object message) => Console.WriteLine(message);
-		public static void LogWarning(object message) => Console.WriteLine("Warning: " + message);
-		public static void LogError(object message) => Console.WriteLine("Error: " + message);
-		public static void LogException(Exception e) { Console.WriteLine("Exception: " + e); Host.Engine.Exceptions.Add(e); }
+		public static void LogException(Exception e) => Console.WriteLine("Exception: " + e);
 	}
 
 	public static class Time

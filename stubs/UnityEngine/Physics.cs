@@ -125,15 +125,12 @@ namespace UnityEngine
 		public Vector3 center { get; set; }
 		public float skinWidth { get; set; } = 0.01f;
 		public bool isGrounded { get; private set; }
-		public CollisionFlags collisionFlags { get; private set; }
-		public Vector3 velocity { get; private set; }
 		internal override Vector3 Closest(Vector3 point) => Physics.CapsuleClosest(transform, center, radius, height, 1, point);
 		public override Bounds bounds => Physics.CapsuleBounds(transform, center, radius, height, 1);
 		/// <summary>Sweeps the capsule along the motion, stops at the first solid and slides once along it.</summary>
 		public CollisionFlags Move(Vector3 motion)
 		{
 			CollisionFlags flags = CollisionFlags.None;
-			Vector3 start = transform.position;
 			for (int pass = 0; pass < 2 && motion.sqrMagnitude > 1e-10f; pass++)
 			{
 				Physics.CapsuleEnds(transform, center, radius, height, 1, out Vector3 a, out Vector3 b, out float r);
@@ -151,9 +148,7 @@ namespace UnityEngine
 				flags |= stop.normal.y > 0.7f ? CollisionFlags.Below : stop.normal.y < -0.7f ? CollisionFlags.Above : CollisionFlags.Sides;
 				motion = Vector3.ProjectOnPlane(direction * (length - stop.distance), stop.normal);
 			}
-			collisionFlags = flags;
 			isGrounded = (flags & CollisionFlags.Below) != 0;
-			velocity = Time.deltaTime > 0 ? (transform.position - start) / Time.deltaTime : Vector3.zero;
 			return flags;
 		}
 	}
@@ -161,7 +156,6 @@ namespace UnityEngine
 	public sealed class Rigidbody : Component
 	{
 		public Vector3 linearVelocity { get; set; }
-		public Vector3 velocity { get => linearVelocity; set => linearVelocity = value; }
 		public Vector3 angularVelocity { get; set; }
 		public bool isKinematic { get; set; }
 		public Vector3 position { get => transform.position; set => transform.position = value; }

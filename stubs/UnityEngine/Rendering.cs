@@ -66,7 +66,6 @@ namespace UnityEngine
 		public void SetPixels32(Color32[] values) => pixels = (Color32[])values.Clone();
 		public void SetPixels(Color[] values) => pixels = values.Select(c => (Color32)c).ToArray();
 		public void Apply() { }
-		public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
 	}
 	public enum FilterMode { Point, Bilinear, Trilinear }
 
@@ -92,7 +91,6 @@ namespace UnityEngine
 		Vector3[] positions = new Vector3[0], normals_ = new Vector3[0];
 		int[] indices = new int[0];
 		public Color[] colors { get; set; } = new Color[0];
-		public Vector2[] uv { get; set; } = new Vector2[0];
 		public Matrix4x4[] bindposes { get; set; } = new Matrix4x4[0];
 		public BoneWeight[] boneWeights { get; set; } = new BoneWeight[0];
 		public Bounds bounds { get; set; }
@@ -102,7 +100,7 @@ namespace UnityEngine
 		public int[] triangles { get => (int[])indices.Clone(); set => indices = (int[])value.Clone(); }
 		public int vertexCount => positions.Length;
 		public void MarkDynamic() { }
-		public void Clear() { positions = new Vector3[0]; normals_ = new Vector3[0]; indices = new int[0]; colors = new Color[0]; uv = new Vector2[0]; }
+		public void Clear() { positions = new Vector3[0]; normals_ = new Vector3[0]; indices = new int[0]; colors = new Color[0]; }
 		public void RecalculateBounds()
 		{
 			if (positions.Length == 0) { bounds = default; return; }
@@ -160,7 +158,6 @@ namespace UnityEngine
 	public sealed class MeshFilter : Component
 	{
 		public Mesh sharedMesh { get; set; }
-		public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
 	}
 
 	public class Renderer : Component
@@ -169,8 +166,6 @@ namespace UnityEngine
 		public bool enabled { get; set; } = true;
 		public Material[] sharedMaterials { get; set; } = new Material[0];
 		public Material sharedMaterial { get => sharedMaterials.FirstOrDefault(); set => sharedMaterials = new[] { value }; }
-		public Material material { get => sharedMaterial; set => sharedMaterial = value; }
-		public Material[] materials { get => sharedMaterials; set => sharedMaterials = value; }
 		public bool forceRenderingOff { get; set; }
 		public bool isPartOfStaticBatch => false;
 		public int lightmapIndex { get; set; } = -1;

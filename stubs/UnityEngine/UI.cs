@@ -209,9 +209,7 @@ namespace UnityEngine.UI
 
 	public struct ColorBlock
 	{
-		public Color normalColor, highlightedColor, pressedColor, selectedColor, disabledColor;
-		public float colorMultiplier, fadeDuration;
-		public static ColorBlock defaultColorBlock => new ColorBlock { normalColor = Color.white, highlightedColor = Color.white, pressedColor = Color.white, selectedColor = Color.white, disabledColor = Color.white, colorMultiplier = 1, fadeDuration = 0.1f };
+		public Color normalColor, highlightedColor, pressedColor;
 	}
 	public struct Navigation
 	{
@@ -220,7 +218,7 @@ namespace UnityEngine.UI
 	}
 	public class Selectable : UIBehaviour
 	{
-		public ColorBlock colors { get; set; } = ColorBlock.defaultColorBlock;
+		public ColorBlock colors { get; set; }
 		public Navigation navigation { get; set; } = new Navigation { mode = Navigation.Mode.Automatic };
 		public Graphic targetGraphic { get; set; }
 		public bool interactable { get; set; } = true;
