@@ -28,7 +28,11 @@ namespace Tests
 			{
 				NPCTextController cook = World.Npc("NPC_Cook", new Vector3(0, 0, 1.0f), NPCType.Cook, true);
 				Equip();
+				JoinWithPeer();
+				SentToPeer();
 				Swing();
+				Message hit = SentToPeer().Single(m => m.Kind == MessageKind.Hit);
+				Assert.Equal((WorldAction.Npc, (byte)1, (byte)0, new DialogueBank(File.ReadAllText(DialogueFile)).Hash), (hit.World, hit.Detail, hit.NpcLine, hit.DialogueHash));
 				Assert.True(Panel(cook).activeSelf);
 				Assert.Equal("Crème brûlée, anyone?", Text(cook).text);
 				Assert.Equal("Bonk Together NPC font", Text(cook).font.name);
