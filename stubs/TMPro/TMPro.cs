@@ -188,11 +188,3 @@ namespace TMPro
 		}
 	}
 }
-
-namespace UnityEngine
-{
-	public sealed class Font : Object
-	{
-		public Font(string name) { this.name = name; }
-	}
-}

@@ -11,9 +11,8 @@ namespace UnityEngine
 {
 	public class Behaviour : Component
 	{
-		bool enabled_ = true;
-		public bool enabled { get => enabled_; set => enabled_ = value; }
-		public bool isActiveAndEnabled => enabled_ && gameObject != null && gameObject.activeInHierarchy;
+		public bool enabled { get; set; } = true;
+		public bool isActiveAndEnabled => enabled && gameObject != null && gameObject.activeInHierarchy;
 	}
 
 	public class YieldInstruction { }
@@ -51,13 +50,11 @@ namespace UnityEngine
 				found = t.GetMethod(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null);
 			return messages[(type, name)] = found;
 		}
-		internal bool Message(string name)
+		internal void Message(string name)
 		{
 			MethodInfo method = Find(GetType(), name);
-			if (method == null) return false;
-			try { method.Invoke(this, null); }
+			try { method?.Invoke(this, null); }
 			catch (TargetInvocationException e) { Debug.LogException(e.InnerException); }
-			return true;
 		}
 		public Coroutine StartCoroutine(IEnumerator routine)
 		{

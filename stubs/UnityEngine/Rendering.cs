@@ -1,4 +1,5 @@
-// Stand-in for UnityEngine's rendering types: state holders, nothing draws. Mesh keeps and computes its
+// Stand-in for UnityEngine's rendering types (cameras, fonts, shaders, materials, textures, meshes,
+// renderers): state holders, nothing draws. Mesh keeps and computes its
 // data; its positions are a float32 xyz stream that GetVertexBuffer/AsyncGPUReadback read and
 // GraphicsBuffer.SetData writes. Graphics.RenderMeshInstanced keeps the last draw for the host to read.
 using System;
@@ -8,6 +9,9 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine
 {
+	public sealed class Camera : Behaviour { }
+	public sealed class Font : Object { }
+
 	public sealed class Shader : Object
 	{
 		/// <summary>The shaders the game world registers by name.</summary>

@@ -79,11 +79,6 @@ namespace UnityEngine
 		public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint, Camera camera) => RectangleContainsScreenPoint(rect, screenPoint);
 	}
 
-	public sealed class Camera : Behaviour
-	{
-		public static Camera main => FindFirstObjectByType<Camera>();
-	}
-
 	public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
 	public sealed class Canvas : Behaviour
 	{
