@@ -516,7 +516,7 @@ namespace BonkTogether
                     Plugin.EquipKey, Plugin.SwingKey, Plugin.HandKey, Plugin.CounterKey
                 };
                 for (int index = 0; index < all.Length; index++)
-                    if (all[index] != captureKey && all[index].Value == key) { bindingConflict = true; Refresh(); return false; }
+                    if (all[index] != captureKey && all[index].Value == key) { bindingConflict = true; capturedFrame = Time.frameCount; Refresh(); return false; }
             }
             else if (captureKey != Plugin.CounterKey) return false;
             captureKey.Value = key;

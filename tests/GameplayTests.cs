@@ -117,8 +117,10 @@ namespace Tests
 			Assert.InRange(Time.realtimeSinceStartupAsDouble - commit, 0.315, 0.315 + 2 * Engine.FrameTime);
 			Assert.Equal(1, Root.LocalBat.Contacts);
 			Assert.NotEqual(Vector3.zero, ball.BasketBallRB.linearVelocity);
-			Engine.Frame();
-			Assert.Equal(10, Priority);
+			Assert.Equal(BallStateEnum.SHOT, Host.BallStateLocal);
+			Engine.Run(2);
+			Assert.Equal((BallStateEnum.None, 10), (Host.BallStateLocal, Priority));
+			Assert.Null(GameAccess.ReadyReason(Player));
 			animation.SetBasketBallHold(true);
 			Assert.True(GameAccess.Animator(Player).GetBool("BasketBallHold"));
 		}

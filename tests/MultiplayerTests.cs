@@ -46,6 +46,7 @@ namespace Tests
 			Assert.Empty(Network.Peers);
 			Assert.False(Steam.Accepted(PeerId));
 			Steam.AddMember(Lobby, PeerId);
+			Steam.SetMemberData(Lobby, PeerId, Wire.DiscoveryKey, Wire.Advertisement(PeerSession, Fingerprint));
 			Engine.Run(1);
 			Assert.NotEmpty(Network.Peers);
 			Steam.LeaveLobby();
@@ -180,6 +181,11 @@ namespace Tests
 			Steam.SetMemberData(Lobby + 1, PeerId + 1, Wire.DiscoveryKey, Wire.Advertisement(8, Fingerprint));
 			Engine.Run(0.8);
 			Assert.Equal(PeerId + 1, Network.Leader);
+			Steam.AddMember(Lobby + 1, Steam.LocalUser - 1);
+			Steam.SetMemberData(Lobby + 1, Steam.LocalUser - 1, Wire.DiscoveryKey, Wire.Advertisement(9, Fingerprint));
+			Steam.RemoveMember(Lobby + 1, PeerId + 1);
+			Engine.Run(0.8);
+			Assert.Equal(Steam.LocalUser, Network.Leader);
 		}
 	}
 }

@@ -140,6 +140,19 @@ namespace Tests
 		}
 
 		[Fact]
+		public void RefusedKeyKeepsTheCaptureAndDoesNotRunItsAction()
+		{
+			ShiftF2();
+			Click("Hand key");
+			Engine.Tap(KeyCode.F2);
+			Assert.StartsWith("In use", Label(Named<Button>("Hand key")));
+			Assert.True(Settings.Open);
+			Assert.NotNull(Root.LocalBat);
+			Engine.Tap(KeyCode.G);
+			Assert.Equal(KeyCode.G, Plugin.HandKey.Value);
+		}
+
+		[Fact]
 		public void TypedSecretsShowTheNoteOrPlayTheSound()
 		{
 			Engine.Type("iloveyou"); Engine.Frame();

@@ -98,6 +98,20 @@ namespace Tests
 		}
 
 		[Fact]
+		public void ClickOverTheGamesUiDoesNotSwing()
+		{
+			Equip();
+			GameObject panel = Resources.FindObjectsOfTypeAll<RectTransform>().Single(r => r.name == "Panel_Tutorial").gameObject;
+			panel.SetActive(true);
+			Engine.MovePointer(new Vector2(Screen.width / 2f, Screen.height / 2f));
+			Engine.Tap(KeyCode.Mouse0);
+			Assert.Equal(0u, Root.LocalBat.SwingId);
+			panel.SetActive(false);
+			Engine.Tap(KeyCode.Mouse0);
+			Assert.Equal(1u, Root.LocalBat.SwingId);
+		}
+
+		[Fact]
 		public void SwitchHandRebuildsLeftHandedAndStowRemovesTheBat()
 		{
 			Equip();

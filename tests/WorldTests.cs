@@ -37,7 +37,11 @@ namespace Tests
 				Assert.Equal("Crème brûlée, anyone?", Text(cook).text);
 				Assert.Equal("Bonk Together NPC font", Text(cook).font.name);
 				Assert.Equal(3.8f, Duration(cook));
-				Engine.Run(5);
+				Engine.Run(3.7);
+				Assert.True(Panel(cook).activeSelf);
+				Engine.Run(0.2);
+				Assert.False(Panel(cook).activeSelf);
+				Engine.Run(1.1);
 				Assert.Equal(("Hello there.", 3f, false), (Text(cook).text, Duration(cook), Panel(cook).activeSelf));
 				Assert.Same(World.GameFont, Text(cook).font);
 			}

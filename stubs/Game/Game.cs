@@ -176,6 +176,13 @@ public sealed class NPCTextController : MonoBehaviour
 	[SerializeField] private TMP_Text _textBubble;
 	[SerializeField] private TextFitter _textFitter;
 	[SerializeField] private float _currentDuration = 3;
+	float shownFor;
+	/// <summary>The game hides its speech panel once it has shown for the display time.</summary>
+	void Update()
+	{
+		shownFor = _textPanel.activeSelf ? shownFor + Time.deltaTime : 0;
+		if (shownFor >= _currentDuration) { _textPanel.SetActive(false); shownFor = 0; }
+	}
 }
 
 public struct CoconutBatch
@@ -286,6 +293,9 @@ public sealed class BasketBallManager : MonoBehaviour
 		DropBall();
 		BasketBallRB.linearVelocity = CalculateShootForce();
 		Host.BallStateLocal = Host.BallStateServer.value = BallStateEnum.SHOT;
+		// The ball flies until it falls back to its launch height under Unity's default gravity; then the shot is over.
+		yield return new WaitForSeconds(2 * BasketBallRB.linearVelocity.y / 9.81f);
+		Host.ResetBallState();
 		_shootBasketBallRoutine = null;
 	}
 }

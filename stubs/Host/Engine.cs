@@ -41,7 +41,7 @@ namespace Host
 			UnityEngine.Object.FlushDestroys();
 			foreach (UnityEngine.Object o in UnityEngine.Object.Live.ToList()) UnityEngine.Object.DestroyImmediate(o);
 			MonoBehaviour.Coroutines.Clear();
-			pending.Clear(); typed = ""; Input.Held.Clear(); Input.Down.Clear(); Input.Up.Clear();
+			pending.Clear(); typed = ""; Input.Held.Clear(); Input.Down.Clear(); Input.Up.Clear(); Input.mousePosition = Vector3.zero;
 			GUI.Boxes.Clear(); AudioSource.Played.Clear();
 			Application.isFocused = true; Cursor.visible = true; Cursor.lockState = CursorLockMode.None;
 			Shader.Registered.Clear();

@@ -2,6 +2,7 @@
 // members through the in-memory Steam: adds and removes them, sets their member data, sends packets as
 // them and reads the packets they were sent.
 using System.Collections.Generic;
+using System.Linq;
 using Steamworks;
 
 namespace Host
@@ -19,9 +20,22 @@ namespace Host
 			SteamState.Lobbies[lobby] = state;
 			MonoSingleton<MultiplayerManager>.I.LobbyCode = lobby.ToString();
 		}
-		public static void LeaveLobby() => MonoSingleton<MultiplayerManager>.I.LobbyCode = "";
+		/// <summary>Takes the local user out of the lobby the game's lobby code names.</summary>
+		public static void LeaveLobby()
+		{
+			MultiplayerManager manager = MonoSingleton<MultiplayerManager>.I;
+			if (ulong.TryParse(manager.LobbyCode, out ulong lobby)) RemoveMember(lobby, LocalUser);
+			manager.LobbyCode = "";
+		}
 		public static void AddMember(ulong lobby, ulong member) { if (!SteamState.Lobbies[lobby].Members.Contains(member)) SteamState.Lobbies[lobby].Members.Add(member); }
-		public static void RemoveMember(ulong lobby, ulong member) => SteamState.Lobbies[lobby].Members.Remove(member);
+		/// <summary>A member leaves: their data goes, and ownership passes to the longest-standing member left.</summary>
+		public static void RemoveMember(ulong lobby, ulong member)
+		{
+			SteamState.Lobby state = SteamState.Lobbies[lobby];
+			state.Members.Remove(member);
+			foreach (var key in state.Data.Keys.Where(k => k.member == member).ToList()) state.Data.Remove(key);
+			if (state.Owner == member) state.Owner = state.Members.Count > 0 ? state.Members[0] : 0;
+		}
 		public static void SetMemberData(ulong lobby, ulong member, string key, string value) => SteamState.Lobbies[lobby].Data[(member, key)] = value;
 		public static string MemberData(ulong lobby, ulong member, string key) => SteamMatchmaking.GetLobbyMemberData(new CSteamID(lobby), new CSteamID(member), key);
 		/// <summary>A packet from a remote member to the local user.</summary>

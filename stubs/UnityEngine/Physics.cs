@@ -35,7 +35,7 @@ namespace UnityEngine
 			if (!Physics.FirstContact(s => Distance(ray.origin + ray.direction * s), 0, maxDistance, 1e-4f, out float at)) return false;
 			Vector3 point = Closest(ray.origin + ray.direction * at);
 			Vector3 before = ray.origin + ray.direction * Mathf.Max(0, at - 1e-3f);
-			hit = new RaycastHit { point = point, normal = Normal(before, point, -ray.direction), distance = at, collider = this };
+			hit = new RaycastHit { point = point, normal = Normal(before, Closest(before), -ray.direction), distance = at, collider = this };
 			return true;
 		}
 		internal float Distance(Vector3 p) => (Closest(p) - p).magnitude;

@@ -18,7 +18,7 @@ namespace UnityEngine
 		public Vector2 anchoredPosition { get; set; }
 		public Vector2 sizeDelta { get; set; } = new Vector2(100, 100);
 		float depth;
-		Canvas RootCanvas { get { Canvas c = GetComponent<Canvas>(); return c && c.isRootCanvas ? c : null; } }
+		Canvas RootCanvas { get { Canvas c = GetComponent<Canvas>(); return c && c.isRootCanvas && c.renderMode != RenderMode.WorldSpace ? c : null; } }
 		Rect ParentRect => parent is RectTransform p ? p.rect : new Rect(0, 0, 0, 0);
 		Vector2 AnchorReference
 		{
@@ -135,7 +135,10 @@ namespace UnityEngine.EventSystems
 		public static EventSystem current { get; set; }
 		public GameObject currentSelectedGameObject { get; private set; }
 		public void SetSelectedGameObject(GameObject selected) => currentSelectedGameObject = selected;
-		public bool IsPointerOverGameObject() => false;
+		/// <summary>Whether the pointer is over an active graphic that takes raycasts under a screen-space canvas.</summary>
+		public bool IsPointerOverGameObject() => FindObjectsByType<UI.Graphic>(FindObjectsSortMode.None).Any(g => g.isActiveAndEnabled && g.raycastTarget
+			&& g.canvas && g.canvas.renderMode != RenderMode.WorldSpace && g.GetComponentInParent<CanvasGroup>() is not { blocksRaycasts: false }
+			&& RectTransformUtility.RectangleContainsScreenPoint(g.rectTransform, Input.mousePosition));
 	}
 }
 
