@@ -1,6 +1,7 @@
 // Stand-in for Unity's UI: RectTransform layout math under a screen-space Canvas with CanvasScaler (so
 // RectTransformUtility answers from real rects), graphics rebuilt through OnPopulateMesh when dirty,
-// Button/Slider events, and CanvasGroup, Image, Outline, Mask and layout components as state holders.
+// Button/Slider events, the event system's selection and pointer check over graphics that take raycasts,
+// and CanvasGroup, Image, Outline, Mask and layout components as state holders.
 using System;
 using System.Collections.Generic;
 using System.Linq;
