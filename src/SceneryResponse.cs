@@ -61,6 +61,8 @@ internal sealed class SceneryResponse : System.IDisposable
         if (item == null || item.Renderer == null && renderer.forceRenderingOff) return false;
         if (!item.Renderer)
         {
+            // A slot whose renderer was destroyed before the next tick still owns its dent.
+            if (item.Dent != null) Release(item);
             Material[] materials = renderer.sharedMaterials;
             // The copy assigns one material per submesh, so any mismatch between slots and
             // submeshes is refused.

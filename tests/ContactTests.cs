@@ -87,7 +87,17 @@ namespace Tests
 			Plugin.Deformation.Value = false;
 			Assert.False(scenery.Hit(Box(Vector3.one), Vector3.up, 0));
 			Plugin.Deformation.Value = true;
-			Assert.True(scenery.Hit(Box(Vector3.one), Vector3.up, 0));
+			MeshRenderer destroyed = Box(Vector3.one);
+			Assert.True(scenery.Hit(destroyed, Vector3.up, 0));
+			Engine.Frame();
+			scenery.Tick(0.01);
+			Mesh dent = destroyed.GetComponentsInChildren<MeshFilter>().Single(f => f.name == "Bonk Together scenery response").sharedMesh;
+			Assert.Equal("Bonk Together private contact dent", dent.name);
+			Object.Destroy(destroyed.gameObject);
+			Engine.Frame();
+			Assert.True(scenery.Hit(Box(Vector3.one), Vector3.up, 0.02));
+			Engine.Frame();
+			Assert.False(dent);
 		}
 
 		[Fact]

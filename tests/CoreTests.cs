@@ -121,6 +121,11 @@ namespace Tests
 			early.Serial = 8;
 			Assert.True(peer.Apply(early, 1.5));
 			Assert.False(peer.Apply(WireTests.Hit(9, 2), 3.2));
+			Message announced = WireTests.Snapshot(10, 3); announced.AgeMs = 100;
+			Assert.True(peer.Apply(announced, 4));
+			Message explicitSwing = WireTests.Snapshot(11, 3); explicitSwing.Kind = MessageKind.Swing;
+			Assert.True(peer.Apply(explicitSwing, 4.05));
+			Assert.Equal(4.05, peer.SwingStarted);
 		}
 
 		[Fact]

@@ -148,8 +148,9 @@ namespace BonkTogether.Core {
             tokens--;
             // Reactions advance the serial but leave swing, hand and hit state alone.
             if (m.Kind == MessageKind.Reaction) { serial = m.Serial; return true; }
-            // Later swings must clear about half a full remote swing.
-            if (m.Kind == MessageKind.Swing && m.Swing <= Swing || m.Kind == MessageKind.Swing && now - lastSwingAt < .45 * .95)
+            // Later swings must clear about half a full remote swing; the explicit swing for a number
+            // a snapshot already announced is the same swing and passes.
+            if (m.Kind == MessageKind.Swing && m.Swing < Swing || m.Kind == MessageKind.Swing && m.Swing > Swing && now - lastSwingAt < .45 * .95)
                 return false;
             // A fresh snapshot that announces a newer swing inside the same gate is treated like a
             // too-early swing; AgeMs of 900 or more marks it as late and exempt.
