@@ -178,8 +178,8 @@ sealed class Assets : IDisposable
       }
       var human = new List<HumanBone>();
       foreach (string bone in data.names)
-        if (TryHumanBone(bone, out HumanBodyBones human_bone))
-          human.Add(new HumanBone { boneName = bone, humanName = HumanTrait.BoneName[(int)human_bone], limit = new HumanLimit { useDefaultValues = true } });
+        if (TryHumanBone(bone, out HumanBodyBones humanBone))
+          human.Add(new HumanBone { boneName = bone, humanName = HumanTrait.BoneName[(int)humanBone], limit = new HumanLimit { useDefaultValues = true } });
       HumanDescription description = new HumanDescription {
         human = human.ToArray(), skeleton = skeleton.ToArray(), upperArmTwist = .5F, lowerArmTwist = .5F,
         upperLegTwist = .5F, lowerLegTwist = .5F, armStretch = .05F, legStretch = .05F, feetSpacing = 0 };
