@@ -59,15 +59,15 @@ internal sealed class GenericPoseRig
 		// Fewer than 15 bones is treated as too small to be a humanoid skeleton.
 		if (!skin || skin.bones.Length < 15)
 		{
-			throw new InvalidOperationException("No skinned character skeleton found under " + ((Object)animator).name);
+			throw new InvalidOperationException("No skinned character skeleton found under " + animator.name);
 		}
 		Transform hips = null;
 		Transform[] skinBones = skin.bones;
 		foreach (Transform skinBone in skinBones)
 		{
-			if ((bool)skinBone)
+			if (skinBone)
 			{
-				string name = ((Object)skinBone).name;
+				string name = skinBone.name;
 				// Strips any namespace prefix up to the last ':', so "rig:Hips" and "Hips" both
 				// match.
 				if (name.Substring(name.LastIndexOf(':') + 1) == "Hips")
@@ -95,18 +95,18 @@ internal sealed class GenericPoseRig
 			{
 				// The first renderer that lists a bone supplies its bind matrix; later duplicates
 				// are ignored.
-				if ((bool)rendererBones[k] && rendererBones[k].IsChildOf(hips) && !bindMatrices.ContainsKey(rendererBones[k]))
+				if (rendererBones[k] && rendererBones[k].IsChildOf(hips) && !bindMatrices.ContainsKey(rendererBones[k]))
 				{
 					// Bind-pose world matrix of the bone, expressed relative to the animator root:
 					// root-from-world * renderer-to-world * inverse bindpose.
-					bindMatrices.Add(rendererBones[k], toRoot * ((Component)renderer).transform.localToWorldMatrix * bindposes[k].inverse);
+					bindMatrices.Add(rendererBones[k], toRoot * renderer.transform.localToWorldMatrix * bindposes[k].inverse);
 				}
 			}
 		}
 		GameObject bindRig = new GameObject("Bonk Together target bind rig");
-		((Object)bindRig).hideFlags = HideFlags.HideAndDontSave;
+		bindRig.hideFlags = HideFlags.HideAndDontSave;
 		SkeletonBone rootBone = default(SkeletonBone);
-		rootBone.name = ((Object)bindRig).name;
+		rootBone.name = bindRig.name;
 		rootBone.position = Vector3.zero;
 		rootBone.rotation = Quaternion.identity;
 		rootBone.scale = Vector3.one;
@@ -135,25 +135,25 @@ internal sealed class GenericPoseRig
 				// Local transform relative to the copied parent; bones without a copied parent are
 				// placed directly under the rig root.
 				Matrix4x4 local = (hasParentCopy ? (bindMatrices[source.parent].inverse * bindMatrix) : bindMatrix);
-				Transform copy = new GameObject(((Object)source).name).transform;
+				Transform copy = new GameObject(source.name).transform;
 				copy.SetParent(hasParentCopy ? parentCopy : bindRig.transform, worldPositionStays: false);
 				copy.localPosition = local.GetColumn(3);
 				copy.localRotation = local.rotation;
 				copy.localScale = local.lossyScale;
 				bindCopies.Add(source, copy);
 				SkeletonBone skeletonBone = default(SkeletonBone);
-				skeletonBone.name = ((Object)copy).name;
+				skeletonBone.name = copy.name;
 				skeletonBone.position = copy.localPosition;
 				skeletonBone.rotation = copy.localRotation;
 				skeletonBone.scale = copy.localScale;
 				skeletonBones.Add(skeletonBone);
-				if (!Assets.TryHumanBone(((Object)source).name, out var humanBone))
+				if (!Assets.TryHumanBone(source.name, out var humanBone))
 				{
 					continue;
 				}
 				humanBones.Add(new HumanBone
 				{
-					boneName = ((Object)copy).name,
+					boneName = copy.name,
 					humanName = HumanTrait.BoneName[(int)humanBone],
 					limit = new HumanLimit
 					{
@@ -191,7 +191,7 @@ internal sealed class GenericPoseRig
 			{
 				// Height spans only bones that map to humanoid bones, measured in bind pose along
 				// the root's Y.
-				if (Assets.TryHumanBone(((Object)source).name, out var _))
+				if (Assets.TryHumanBone(source.name, out var _))
 				{
 					float y = bindMatrices[source].GetColumn(3).y;
 					lowest = Mathf.Min(lowest, y);
@@ -200,7 +200,7 @@ internal sealed class GenericPoseRig
 			}
 			// Scaled by the animator's absolute world Y scale, so a mirrored or scaled root still
 			// gives a positive height in world units.
-			Height = (highest - lowest) * Mathf.Abs(((Component)animator).transform.lossyScale.y);
+			Height = (highest - lowest) * Mathf.Abs(animator.transform.lossyScale.y);
 			// Heights outside 0.1 to 5 units are rejected as a failed bind-pose reconstruction.
 			if (Height < 0.1f || Height > 5f)
 			{
@@ -225,7 +225,7 @@ internal sealed class GenericPoseRig
 			// transforms directly.
 			Animator bindAnimator = bindRig.AddComponent<Animator>();
 			bindAnimator.avatar = avatar;
-			((Behaviour)bindAnimator).enabled = false;
+			bindAnimator.enabled = false;
 			HumanPoseHandler poseHandler = new HumanPoseHandler(avatar, bindRig.transform);
 			try
 			{
@@ -258,7 +258,7 @@ internal sealed class GenericPoseRig
 						LeftFrames[frame][track] = new Quaternion(rotation.x, 0f - rotation.y, 0f - rotation.z, rotation.w);
 					}
 				}
-				Plugin.Log.LogInfo((object)$"Generic target retargeted: {humanBones.Count} humanoid mappings; {TorsoBones.Length} additive torso tracks; {Bones.Length} restored bones; original Animator untouched.");
+				Plugin.Log.LogInfo($"Generic target retargeted: {humanBones.Count} humanoid mappings; {TorsoBones.Length} additive torso tracks; {Bones.Length} restored bones; original Animator untouched.");
 			}
 			finally
 			{
@@ -268,10 +268,10 @@ internal sealed class GenericPoseRig
 		}
 		finally
 		{
-			Object.Destroy((Object)bindRig);
-			if ((bool)avatar)
+			Object.Destroy(bindRig);
+			if (avatar)
 			{
-				Object.Destroy((Object)avatar);
+				Object.Destroy(avatar);
 			}
 		}
 	}

@@ -55,7 +55,7 @@ internal sealed class HandPose
 	public HandPose(Dictionary<HumanBodyBones, Transform> mapped, Dictionary<Transform, Transform> bind, bool left)
 	{
 		string prefix = (left ? "Left" : "Right");
-		hand = mapped[(!left) ? HumanBodyBones.RightHand : HumanBodyBones.LeftHand];
+		hand = mapped[left ? HumanBodyBones.LeftHand : HumanBodyBones.RightHand];
 		Transform parent = bind[hand];
 		Vector3[] knucklePoints = new Vector3[4];
 		string[] fingerNames = new string[5] { "Index", "Middle", "Ring", "Little", "Thumb" };
@@ -96,7 +96,7 @@ internal sealed class HandPose
 		// removed.
 		localLong = Vector3.ProjectOnPlane(knucklePoints[1], across).normalized;
 		// Sign flipped for the right hand so the normal points into the palm on both sides.
-		localNormal = Vector3.Cross(across, localLong).normalized * (float)(left ? 1 : (-1));
+		localNormal = Vector3.Cross(across, localLong).normalized * (left ? 1 : -1);
 		localFrame = Quaternion.LookRotation(localNormal, across);
 	}
 
@@ -151,22 +151,22 @@ internal sealed class HandPose
 		}
 		Vector3 normal = hand.rotation * localNormal;
 		Vector3 along = hand.rotation * localLong;
-		for (int k = 0; k < 4; k++)
+		for (int finger = 0; finger < 4; finger++)
 		{
-			Transform[] joints = fingers[k];
+			Transform[] joints = fingers[finger];
 			float segment = 0f;
-			for (int l = 0; l < 3; l++)
+			for (int joint = 0; joint < 3; joint++)
 			{
 				// Longest of the three segments, used to size the wrap circle.
-				segment = Mathf.Max(segment, Vector3.Distance(joints[l].position, joints[l + 1].position));
+				segment = Mathf.Max(segment, Vector3.Distance(joints[joint].position, joints[joint + 1].position));
 			}
 			// Distance from the axis to a joint on the wrap, for example radius 0.02, pad 0.01 and
 			// segment 0.04 give sqrt(0.026² + 0.02²) ≈ 0.033.
 			float wrap = Mathf.Sqrt((radius + pad * 0.6f) * (radius + pad * 0.6f) + segment * segment * 0.25f);
-			for (int m = 0; m < 3; m++)
+			for (int joint = 0; joint < 3; joint++)
 			{
-				Vector3 start = joints[m].position;
-				Vector3 end = joints[m + 1].position;
+				Vector3 start = joints[joint].position;
+				Vector3 end = joints[joint + 1].position;
 				Vector3 foot = center + axis * Vector3.Dot(start - center, axis);
 				Vector3 outward = start - foot;
 				float distance = Mathf.Max(outward.magnitude, 0.0001f);
@@ -174,11 +174,11 @@ internal sealed class HandPose
 				float chord = Mathf.Sqrt(Mathf.Max(0f, (end - start).sqrMagnitude - alongAxis * alongAxis));
 				// Law of cosines: the angle at the axis between the joint and its goal, converted
 				// to degrees.
-				float angle = Mathf.Acos(Mathf.Clamp((distance * distance + wrap * wrap - chord * chord) / (2f * distance * wrap), -1f, 1f)) * 57.29578f;
+				float angle = Mathf.Acos(Mathf.Clamp((distance * distance + wrap * wrap - chord * chord) / (2f * distance * wrap), -1f, 1f)) * Mathf.Rad2Deg;
 				// The side is chosen so fingers curl toward the palm's long direction.
-				float side = ((!(Vector3.Dot(Vector3.Cross(axis, outward), along) >= 0f)) ? (-1) : 1);
+				float side = Vector3.Dot(Vector3.Cross(axis, outward), along) >= 0f ? 1 : -1;
 				Vector3 goal = foot + axis * alongAxis + Quaternion.AngleAxis(angle * side, axis) * outward.normalized * wrap;
-				joints[m].rotation = Quaternion.FromToRotation(end - start, goal - start) * joints[m].rotation;
+				joints[joint].rotation = Quaternion.FromToRotation(end - start, goal - start) * joints[joint].rotation;
 			}
 		}
 		Transform[] thumb = fingers[4];

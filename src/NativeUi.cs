@@ -13,25 +13,25 @@ internal sealed class NativeUi
     // Copies sprites, images and a font from the game's tutorial panel so custom menus match the
     // native style.
     TutorialManager tutorialManager = UnityEngine.Object.FindFirstObjectByType<TutorialManager>();
-    GameObject panel = tutorialManager ? (GameObject)AccessTools.Field(typeof (TutorialManager), "_panel").GetValue((object) tutorialManager) : null;
-    if (!(bool) (UnityEngine.Object) panel)
+    GameObject panel = tutorialManager ? (GameObject)AccessTools.Field(typeof(TutorialManager), "_panel").GetValue(tutorialManager) : null;
+    if (!panel)
       throw new InvalidOperationException("The native tutorial menu template is not available");
     Image panelImage = panel.GetComponent<Image>();
-    if ((bool) (UnityEngine.Object) panelImage)
+    if (panelImage)
     {
       this.Frame = panelImage.sprite;
       this.FrameImage = panelImage;
     }
     foreach (Image image in panel.GetComponentsInChildren<Image>(true))
     {
-      if (((UnityEngine.Object) image).name == "Panel_Top")
+      if (image.name == "Panel_Top")
       {
         this.Header = image.sprite;
         this.HeaderImage = image;
       }
       // Only the outline that is a direct child of the panel is taken, not outlines nested in
       // buttons.
-      if (((UnityEngine.Object) image).name == "Image_Outline" && ((UnityEngine.Object) ((Component) image).transform.parent == (UnityEngine.Object) panel.transform))
+      if (image.name == "Image_Outline" && image.transform.parent == panel.transform)
       {
         this.Border = image.sprite;
         this.BorderImage = image;
@@ -39,33 +39,33 @@ internal sealed class NativeUi
     }
     foreach (TextMeshProUGUI text in panel.GetComponentsInChildren<TextMeshProUGUI>(true))
     {
-      if ((bool) (UnityEngine.Object) ((TMP_Text) text).font)
+      if (text.font)
       {
-        this.Font = ((TMP_Text) text).font;
+        this.Font = text.font;
         break;
       }
     }
     foreach (Button button in panel.GetComponentsInChildren<Button>(true))
     {
-      string lowerInvariant = ((UnityEngine.Object) button).name.ToLowerInvariant();
-      if (lowerInvariant.Contains("close") || lowerInvariant.Contains("cancel"))
+      string name = button.name.ToLowerInvariant();
+      if (name.Contains("close") || name.Contains("cancel"))
       {
         // Keeps the last sprite-bearing image under the first close or cancel button found.
-        foreach (Image buttonImage in ((Component) button).GetComponentsInChildren<Image>(true))
+        foreach (Image buttonImage in button.GetComponentsInChildren<Image>(true))
         {
-          if ((bool) (UnityEngine.Object) buttonImage.sprite)
+          if (buttonImage.sprite)
           {
             this.Close = buttonImage.sprite;
             this.CloseImage = buttonImage;
           }
         }
-        if ((bool) (UnityEngine.Object) this.Close)
+        if (this.Close)
           break;
       }
     }
-    if (!(bool) (UnityEngine.Object) this.Font)
-      this.Font = (TMP_FontAsset) TMP_Settings.defaultFontAsset;
-    if (!(bool) (UnityEngine.Object) this.Close)
+    if (!this.Font)
+      this.Font = TMP_Settings.defaultFontAsset;
+    if (!this.Close)
       throw new InvalidOperationException("The native menu close sprite is not available");
   }
 
@@ -75,10 +75,10 @@ internal sealed class NativeUi
     destination.type = source.type;
     // Scales pixels-per-unit by the native frame width over our panel width so borders keep the
     // native thickness when the panel is narrower or wider.
-    destination.pixelsPerUnitMultiplier = source.pixelsPerUnitMultiplier * ((Graphic) this.FrameImage).rectTransform.rect.width / panelWidth;
+    destination.pixelsPerUnitMultiplier = source.pixelsPerUnitMultiplier * this.FrameImage.rectTransform.rect.width / panelWidth;
     destination.preserveAspect = source.preserveAspect;
     destination.useSpriteMesh = source.useSpriteMesh;
-    ((Graphic) destination).material = ((Graphic) source).material;
+    destination.material = source.material;
   }
 
   public Sprite Frame;
