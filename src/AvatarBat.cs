@@ -79,7 +79,7 @@ namespace BonkTogether
         }
         internal bool SteadyCarry(double now)
         {
-            return now - started >= 0.9 && !Preparing && !Flourishing(now);
+            return now - started >= Wire.SwingSeconds && !Preparing && !Flourishing(now);
         }
         internal Vector3 TossTarget(bool overhead)
         {
@@ -167,7 +167,7 @@ namespace BonkTogether
         public void Prepare(double now, double age)
         {
             // Preparation is ignored while a swing started less than 0.9 s ago is still running.
-            if (now - started < .9) return;
+            if (now - started < Wire.SwingSeconds) return;
             if (!Preparing)
             {
                 Preparing = true;
@@ -202,7 +202,7 @@ namespace BonkTogether
             impactAge = -1; ReboundSerial = 0; Preparing = false; Overhead = overhead; LoveSwing = loveSwing;
             LowBall = lowBall && !overhead;
             hasSwingCorrection = false;
-            if (age < .9) flourishCancelled = true;
+            if (age < Wire.SwingSeconds) flourishCancelled = true;
             trail.Clear(); Reverse = reverse; Chained = chained;
             // The sound variant is derived from swing id and epoch, so every client that knows
             // both picks the same clip without sending it.
@@ -251,7 +251,7 @@ namespace BonkTogether
             for (int i = 0; i < rig.Bones.Length; i++) original[i] = rig.Bones[i].localRotation;
             // A swing is active for 0.9 s after its start; before the start (negative elapsed) or
             // after it the bat is carried.
-            bool active = elapsed >= 0 && elapsed < .9;
+            bool active = elapsed >= 0 && elapsed < Wire.SwingSeconds;
             float rebound = Rebounded && !Preparing ? Motion.Rebound(elapsed, impactAge, reboundAnchorAge) : 0;
             // After an impact the recovery clock stops at the impact age, so the arms hold the
             // impact pose while the rebound plays.
@@ -261,7 +261,7 @@ namespace BonkTogether
             if (Rebounded && elapsed >= impactAge + .4) active = false;
             float recovery = active ? Mathf.Max(Motion.Recovery(recoveryTime), rebound) : 1;
             float presentation = Preparing ? Motion.Smooth((float)(PreparationAge(now) / .18)) : active ? (Chained ? 1 : Motion.Smooth((float)(elapsed / .16))) * (1 - recovery) : 0;
-            float frame = active ? Motion.Frame(Reverse ? Math.Max(0, 0.57 - recoveryTime) : recoveryTime) : 0;
+            float frame = active ? Motion.Frame(Reverse ? Math.Max(0, Motion.ChainSeconds - recoveryTime) : recoveryTime) : 0;
             // The next sample is clamped to the last one, so at the end of the clip both indices
             // point to the final frame.
             int previous = Mathf.FloorToInt(frame), next = Mathf.Min(previous + 1, assets.Samples - 1);
@@ -288,7 +288,7 @@ namespace BonkTogether
             }
             double wind = Motion.Wind(Overhead);
             if (active && !Rebounded && hasEntry && elapsed < wind) BodyTurn = Mathf.Lerp(entryTurn, BodyTurn, Motion.Smooth((float)(elapsed / wind)));
-            float follow = active ? Mathf.Sin(Mathf.Clamp01((float)(elapsed / .57)) * Mathf.PI) * (1 - recovery) * enter : 0;
+            float follow = active ? Mathf.Sin(Mathf.Clamp01((float)(elapsed / Motion.ChainSeconds)) * Mathf.PI) * (1 - recovery) * enter : 0;
             for (int i = 0; i < rig.TorsoBones.Length; i++)
             {
                 // Turn is split over the torso bones as 30%, 45% and 25%, which adds up to the
@@ -298,7 +298,7 @@ namespace BonkTogether
                 bone.rotation = Quaternion.AngleAxis(BodyTurn * weight, vertical) * Quaternion.AngleAxis((Overhead ? 18 : LowBall ? 40 : 10) * follow * weight, side) * Quaternion.AngleAxis(-BodyTurn * .12f * weight, depth) * bone.rotation;
                 // An impact adds a brief backward lean, 7 degrees or 3 for a soft hit, that rises
                 // and falls over 0.18 s after a 45 ms delay.
-                if (Rebounded) bone.rotation = Quaternion.AngleAxis(-(SoftImpact ? 3 : 7) * Mathf.Sin(Mathf.Clamp01((float)(((elapsed - impactAge) - .045) / .18)) * Mathf.PI) * weight, side) * bone.rotation;
+                if (Rebounded) bone.rotation = Quaternion.AngleAxis(-(SoftImpact ? 3 : 7) * Mathf.Sin(Mathf.Clamp01((float)(((elapsed - impactAge) - Motion.ImpactHold) / .18)) * Mathf.PI) * weight, side) * bone.rotation;
             }
 
             for (int a = 0; a < 2; a++)
@@ -356,7 +356,7 @@ namespace BonkTogether
             {
                 Vector3 localNormal = animator.transform.InverseTransformDirection(ImpactNormal);
                 localNormal.x *= orientation;
-                float strength = Motion.Smooth((float)((elapsed - impactAge - .045) / .16));
+                float strength = Motion.Smooth((float)((elapsed - impactAge - Motion.ImpactHold) / .16));
                 // After an impact the bat is pushed back along the surface normal, 0.105 height
                 // units or 0.055 for a soft hit, and eases downward and upright as the rebound
                 // grows.
@@ -547,7 +547,7 @@ namespace BonkTogether
         internal void NativeBallContact(Collider collider, double now)
         {
             double age = now - started;
-            if (!Alive || !Local || hit || !collider || age < 0 || age >= .9) return;
+            if (!Alive || !Local || hit || !collider || age < 0 || age >= Wire.SwingSeconds) return;
             PoseTime = now; hit = true; ImpactNormal = -animator.transform.forward;
             SetRebound((int)(age * 1000), RelativePath(), RelativeAxis());
             Vector3 point = collider.transform.position;
@@ -563,7 +563,7 @@ namespace BonkTogether
             if (equipment.Changed(now)) pendingFit = true;
             // Equipment changes rebuild the body envelope only between swings, so the collision
             // shape does not change mid-swing.
-            if (pendingFit && now - started >= .9)
+            if (pendingFit && now - started >= Wire.SwingSeconds)
             {
                 Restore();
                 body = new BodyEnvelope(rig, animator);
@@ -578,7 +578,7 @@ namespace BonkTogether
             Quaternion candidateRotation = bat.rotation;
             bool localSweep = false;
             BatImpact sweepContact = default; float sweepFraction = 0;
-            if (Local && elapsed >= 0 && elapsed < .9)
+            if (Local && elapsed >= 0 && elapsed < Wire.SwingSeconds)
             {
                 // The first frame of a swing has no previous shaft to sweep from, so it only tests
                 // overlap.
@@ -658,7 +658,7 @@ namespace BonkTogether
             tape.Set(TapeColor);
             trail.Tick(bat.TransformPoint(0, .78f, 0), bat.up, now, Plugin.Trails.Value && !Preparing && !Rebounded && Motion.Contact(elapsed, Overhead));
             // The whoosh plays once per swing when elapsed reaches its peak-derived start time.
-            if (elapsed >= 0 && elapsed < .9 && !whoosh && elapsed >= whooshAt)
+            if (elapsed >= 0 && elapsed < Wire.SwingSeconds && !whoosh && elapsed >= whooshAt)
             {
                 whoosh = true;
                 Play(LoveSwing ? assets.Kisses[whooshIndex] : assets.Whooshes[whooshIndex], false, GripCenter);

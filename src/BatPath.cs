@@ -5,12 +5,12 @@ internal static class BatPath{
  public static void Sample(double elapsed,out Vector3 center,out Vector3 axis,bool reverse=false,bool chained=false,bool overhead=false,bool lowBall=false){
   Vector3 defaultCenter=new Vector3(.1f,-.13f,.21f),defaultAxis=new Vector3(.46f,.89f,-.025f).normalized;
   // Outside 0 to 0.9 every variant returns the resting pose, so all phases must end there by 0.9.
-  if(elapsed<0||elapsed>=.9){center=defaultCenter;axis=defaultAxis;return;}
+  if(elapsed<0||elapsed>=Core.Wire.SwingSeconds){center=defaultCenter;axis=defaultAxis;return;}
   if(overhead){
    Vector3 raiseCenter=new Vector3(0,.30f,.24f),raiseAxis=Vector3.up,chop=new Vector3(0,-.24f,.38f),chopAxis=new Vector3(0,-.82f,.57f).normalized;
    if(elapsed<.12)Mix(defaultCenter,raiseCenter,defaultAxis,raiseAxis,elapsed/.12,out center,out axis);
-   else if(elapsed<.57){float s=Mathf.Clamp01((float)((elapsed-.12)/FlourishSettle)),f=.65f*s+.35f*Core.Motion.Smooth(s);center=Vector3.Lerp(raiseCenter,chop,f);axis=Vector3.Slerp(raiseAxis,chopAxis,f).normalized;}
-   else Mix(chop,defaultCenter,chopAxis,defaultAxis,(elapsed-.57)/.33,out center,out axis);
+   else if(elapsed<Core.Motion.ChainSeconds){float s=Mathf.Clamp01((float)((elapsed-.12)/FlourishSettle)),f=.65f*s+.35f*Core.Motion.Smooth(s);center=Vector3.Lerp(raiseCenter,chop,f);axis=Vector3.Slerp(raiseAxis,chopAxis,f).normalized;}
+   else Mix(chop,defaultCenter,chopAxis,defaultAxis,(elapsed-Core.Motion.ChainSeconds)/.33,out center,out axis);
    return;
   }
   float d=reverse?-1:1;
@@ -23,7 +23,7 @@ internal static class BatPath{
    contact=new Vector3(-.13f*d,-.42f,.40f);follow=new Vector3(-.82f*d,-.15f,.35f).normalized;
   }
   if(elapsed<.22)Mix(chained?chainedCenter:defaultCenter,pull,chained?chainedAxis:defaultAxis,top,elapsed/.22,out center,out axis);
-  else if(elapsed<.57){
+  else if(elapsed<Core.Motion.ChainSeconds){
    // The forward push peaks at s=0.5: 4*0.5*0.5*0.07 = 0.07, and is zero at both ends of the
    // strike.
    float s=Core.Motion.Strike(elapsed),driven=1-s;center=Vector3.Lerp(pull,contact,s)+Vector3.forward*(4*driven*s*.07f);

@@ -236,7 +236,7 @@ namespace BonkTogether
             // Charging is shown only after 0.9 s since the current swing started, so a press
             // during a swing does not bend its pose; charge snapshots are capped at ten per
             // second.
-            if (gesture.Holding && now - sequence.Started >= 0.9)
+            if (gesture.Holding && now - sequence.Started >= BonkTogether.Core.Wire.SwingSeconds)
             {
                 local.Prepare(now, now - gesture.Started);
                 if (now >= nextPreparationSnapshot)
@@ -268,7 +268,7 @@ namespace BonkTogether
                 // During the 0.9 s after a swing, rebound snapshots are sent at most every 0.1 s
                 // so peers can follow the constrained bat; a charge sends its own snapshots
                 // instead.
-                if (local != null && local.Rebounded && !local.Preparing && now - lastSwing < 0.9 && now >= nextConstraintSnapshot)
+                if (local != null && local.Rebounded && !local.Preparing && now - lastSwing < BonkTogether.Core.Wire.SwingSeconds && now >= nextConstraintSnapshot)
                 {
                     nextConstraintSnapshot = now + 0.1;
                     network.Broadcast(SnapshotAt(now));

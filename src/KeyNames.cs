@@ -38,17 +38,17 @@ internal static class KeyNames
 		{
 			// Alpha0..Alpha9 are consecutive KeyCode values starting at 48, so this yields the
 			// digit.
-			return ((int)key - 48).ToString();
+			return (key - KeyCode.Alpha0).ToString();
 		}
 		if (key >= KeyCode.Keypad0 && key <= KeyCode.Keypad9)
 		{
 			// Keypad0 is 256, so Keypad0..9 give "Numpad 0".."Numpad 9".
-			return "Numpad " + ((int)key - 256);
+			return "Numpad " + (key - KeyCode.Keypad0);
 		}
 		if (key >= KeyCode.Mouse3 && key <= KeyCode.Mouse6)
 		{
 			// Mouse3 is 326, so Mouse3..Mouse6 show as "Mouse 1".."Mouse 4".
-			return "Mouse " + ((int)key - 326 + 1);
+			return "Mouse " + (key - KeyCode.Mouse3 + 1);
 		}
 		Match match = Regex.Match(key.ToString(), "^Joystick([1-8]?)Button([0-9]+)$");
 		if (match.Success)

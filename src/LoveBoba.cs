@@ -14,6 +14,6 @@ internal static class LoveBoba
 	{
 		PlayerFXController fx = (player ? player.GetComponentInChildren<PlayerFXController>() : null);
 		// Returns false when the player or its effects controller is absent.
-		return (bool)fx && (bool)active.GetValue(fx);
+		return fx && (bool)active.GetValue(fx);
 	}
 }

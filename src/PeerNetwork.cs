@@ -74,7 +74,7 @@ internal sealed class PeerNetwork : IDisposable
 					// A fresh random session per lobby join lets peers tell a rejoin apart from
 					// the old connection. Zero is reserved for "no session", so it is bumped to 1.
 					byte[] random=Guid.NewGuid().ToByteArray(); Session=BitConverter.ToUInt64(random,0); if (Session==0) Session=1; serial=0;
-					SteamMatchmaking.SetLobbyMemberData(lobby,"bonktogether",Wire.Advertisement(Session,asset));
+					SteamMatchmaking.SetLobbyMemberData(lobby,Wire.DiscoveryKey,Wire.Advertisement(Session,asset));
 					nextRefresh=nextSnapshot=0; Plugin.Log.LogInfo("Bat peer discovery active in current lobby.");
 				}
 			}
@@ -101,7 +101,7 @@ internal sealed class PeerNetwork : IDisposable
 		for (int i=0;i<count;i++)
 		{
 			CSteamID id=SteamMatchmaking.GetLobbyMemberByIndex(lobby,i);if (id==self) continue;
-			string data=SteamMatchmaking.GetLobbyMemberData(lobby,id,"bonktogether");ulong session;
+			string data=SteamMatchmaking.GetLobbyMemberData(lobby,id,Wire.DiscoveryKey);ulong session;
 			if (!Wire.TryAdvertisement(data,asset,out session))
 			{
 				if (!string.IsNullOrEmpty(data))
@@ -123,7 +123,7 @@ internal sealed class PeerNetwork : IDisposable
 			// closed and their state is rebuilt from scratch rather than carried over.
 			if (!Peers.TryGetValue(id.m_SteamID,out localPeer) || localPeer.State.Session!=session)
 			{
-				if (localPeer!=null) SteamNetworking.CloseP2PChannelWithUser(localPeer.Id,17491);
+				if (localPeer!=null) SteamNetworking.CloseP2PChannelWithUser(localPeer.Id,Wire.Channel);
 				Peers[id.m_SteamID]=new Peer { Id=id, State=new PeerState(session,asset) };changed=true;
 				// The new peer gets a snapshot at once instead of waiting up to 2 s for the next
 				// broadcast.
@@ -135,7 +135,7 @@ internal sealed class PeerNetwork : IDisposable
 		// enumerated.
 		foreach (KeyValuePair<ulong,Peer> pair in Peers)
 			if (!found.Contains(pair.Key)) removed.Add(pair.Key);
-		foreach (ulong id in removed) { SteamNetworking.CloseP2PChannelWithUser(Peers[id].Id,17491); Peers.Remove(id); }
+		foreach (ulong id in removed) { SteamNetworking.CloseP2PChannelWithUser(Peers[id].Id,Wire.Channel); Peers.Remove(id); }
 		if (changed || removed.Count>0) { if (MembersChanged!=null) MembersChanged(); }
 		incompatible.IntersectWith(incompatibleNow);
 	}
@@ -145,13 +145,13 @@ internal sealed class PeerNetwork : IDisposable
 		uint size;
 		// At most 32 packets are read per tick, so a flood cannot stall a frame; the rest wait for
 		// later ticks.
-		for (int guard=0;guard<32 && SteamNetworking.IsP2PPacketAvailable(out size,17491);guard++)
+		for (int guard=0;guard<32 && SteamNetworking.IsP2PPacketAvailable(out size,Wire.Channel);guard++)
 		{
 			// A packet larger than the 1 MiB buffer is treated as fatal rather than being read
 			// truncated.
 			if (size>scratch.Length) throw new InvalidOperationException("Steam packet exceeds the bounded receive buffer");
 			uint read;CSteamID remote;
-			if (!SteamNetworking.ReadP2PPacket(scratch,(uint)scratch.Length,out read,out remote,17491)) break;
+			if (!SteamNetworking.ReadP2PPacket(scratch,(uint)scratch.Length,out read,out remote,Wire.Channel)) break;
 			Peer peer;Message message;
 			// Packets are dropped when the sender is not a known compatible peer, do not decode,
 			// or are rejected by PeerState.Apply.
@@ -171,7 +171,7 @@ internal sealed class PeerNetwork : IDisposable
 		// Wrapping to zero ends the session, because reused serials could be rejected as stale.
 		if (serial==0) throw new InvalidOperationException("Bat packet serial exhausted; rejoin the lobby");
 		byte[] packet=Wire.Encode(message);
-		if (!SteamNetworking.SendP2PPacket(peer,packet,(uint)packet.Length,EP2PSend.k_EP2PSendReliable,17491)) Plugin.Log.LogWarning("Steam could not queue a bat packet to a modded peer.");
+		if (!SteamNetworking.SendP2PPacket(peer,packet,(uint)packet.Length,EP2PSend.k_EP2PSendReliable,Wire.Channel)) Plugin.Log.LogWarning("Steam could not queue a bat packet to a modded peer.");
 	}
 	private void Leave()
 	{
@@ -182,8 +182,8 @@ internal sealed class PeerNetwork : IDisposable
 			bool steamReady=UnityEngine.Object.FindFirstObjectByType<SteamManager>() && SteamManager.Initialized;
 			if (steamReady)
 			{
-				if (lobby!=CSteamID.Nil) SteamMatchmaking.SetLobbyMemberData(lobby,"bonktogether","");
-				foreach (Peer peer in Peers.Values) SteamNetworking.CloseP2PChannelWithUser(peer.Id,17491);
+				if (lobby!=CSteamID.Nil) SteamMatchmaking.SetLobbyMemberData(lobby,Wire.DiscoveryKey,"");
+				foreach (Peer peer in Peers.Values) SteamNetworking.CloseP2PChannelWithUser(peer.Id,Wire.Channel);
 			}
 		}
 		// Reset fires on every Leave, including a lobby switch and a fault.

@@ -35,7 +35,7 @@ public static class Motion
             return 62 + 13 * Smooth((float)((elapsed - 0.40) / 0.17));
         return 75;
     }
-    public static float Recovery(double elapsed) => Smooth((float)((elapsed - ChainSeconds) / (0.90 - ChainSeconds)));
+    public static float Recovery(double elapsed) => Smooth((float)((elapsed - ChainSeconds) / (Wire.SwingSeconds - ChainSeconds)));
     public static bool Contact(double elapsed, bool overhead = false) =>
         elapsed >= Wind(overhead) && elapsed <= ContactEnd;
 
@@ -85,12 +85,12 @@ public sealed class SwingSequence
         blocked = true;
         // A queued follow-up waits for the full 0.9 s swing instead of chaining.
         if (Queued)
-            next = Started + 0.9;
+            next = Started + Wire.SwingSeconds;
     }
 
     public bool Press(double now, bool overhead = false, double anticipation = 0)
     {
-        if (now - Started >= 0.9)
+        if (now - Started >= Wire.SwingSeconds)
         {
             // Hold time already spent moves a ground swing's start earlier, up to 0.16 s.
             Started = now - (overhead ? 0 : Math.Max(0, Math.Min(0.16, anticipation)));
@@ -108,7 +108,7 @@ public sealed class SwingSequence
             // Only a ground segment extends directly into another ground segment. Once a turn is queued, the chain belongs to the old segment.
             next = Started + (!blocked && !Overhead && !overhead && now - Started <=
                     Motion.ChainSeconds ? Motion.ChainSeconds :
-                    0.9);
+                    Wire.SwingSeconds);
         }
         return false;
     }
