@@ -104,24 +104,24 @@ namespace BonkTogether
 
         private static bool NativeAim(BasketBallManager __instance)
         {
-            var a = current;
+            var basketball = current;
             // Without the option or a bat, native aim runs as usual. Past this point, returning
             // false blocks native aim entirely.
-            if (a == null || !Plugin.Basketball.Value || !a.root.BatEquipped) return true;
+            if (basketball == null || !Plugin.Basketball.Value || !basketball.root.BatEquipped) return true;
             if (!__instance.IsBallParentedToMe || Host == null ||
                 !Host.IsBallStateBothNone || !GameAccess.Ready(GameAccess.LocalPlayer, false) ||
-                a.root.Settings != null && a.root.Settings.Open) return false;
+                basketball.root.Settings != null && basketball.root.Settings.Open) return false;
             // Native retains an empty _isKeyPressed after an early attempt.
-            if (a.CapturesAttack) return false;
-            a.aiming = true;
-            a.began = Time.realtimeSinceStartupAsDouble;
+            if (basketball.CapturesAttack) return false;
+            basketball.aiming = true;
+            basketball.began = Time.realtimeSinceStartupAsDouble;
             // Aim gives up 12s after it is accepted. Tick enforces this.
-            a.deadline = a.began + 12;
-            a.mouseAim = Input.GetMouseButton(0);
-            Plugin.Log.LogDebug("Basketball aim accepted. Mouse=" + a.mouseAim);
+            basketball.deadline = basketball.began + 12;
+            basketball.mouseAim = Input.GetMouseButton(0);
+            Plugin.Log.LogDebug("Basketball aim accepted. Mouse=" + basketball.mouseAim);
             // The basket camera's priority is saved here so Finish can restore it.
-            a.cameraPriority = MonoSingleton<MainSceneManager>.I.BasketCamera.Priority;
-            a.root.BasketAimStarted(a.began);
+            basketball.cameraPriority = MonoSingleton<MainSceneManager>.I.BasketCamera.Priority;
+            basketball.root.BasketAimStarted(basketball.began);
             return true;
         }
         private static bool NativeAnimation(PlayerAnimationController __instance)
@@ -134,22 +134,22 @@ namespace BonkTogether
 
         private static void NativeShot(BasketBallManager __instance, ref IEnumerator __result)
         {
-            var a = current;
-            if (a == null || !a.aiming || !__instance.IsBallParentedToMe) return;
-            a.aiming = false;
-            a.committed = true;
-            a.began = Time.realtimeSinceStartupAsDouble;
+            var basketball = current;
+            if (basketball == null || !basketball.aiming || !__instance.IsBallParentedToMe) return;
+            basketball.aiming = false;
+            basketball.committed = true;
+            basketball.began = Time.realtimeSinceStartupAsDouble;
             // The committed shot gets a shorter 4s limit. Tick calls StopShot after that.
-            a.deadline = a.began + 4;
+            basketball.deadline = basketball.began + 4;
             Plugin.Log.LogDebug("Bat basketball shot committed.");
-            a.root.CommitBallSwing(a.began, false);
+            basketball.root.CommitBallSwing(basketball.began, false);
             // The bat swing id is recorded so that only this swing can drive the release.
-            a.shotSwing = a.root.LocalBat == null ? 0u : a.root.LocalBat.SwingId;
+            basketball.shotSwing = basketball.root.LocalBat == null ? 0u : basketball.root.LocalBat.SwingId;
             // Bonk waits 0.315s on its main-thread shoot coroutine before
             // choosing force, while _isKeyPressed is already false. Advance
             // part of that fixed wait in local realtime before the vanilla
             // duration. The native coroutine still controls state and power.
-            __result = a.RunShot(__result);
+            __result = basketball.RunShot(__result);
         }
         private IEnumerator RunShot(IEnumerator native)
         {
@@ -189,17 +189,17 @@ namespace BonkTogether
 
         private static void NativeRelease(BasketBallManager __instance)
         {
-            var a = current;
+            var basketball = current;
             // This acts only at the moment of release: the shot is committed, this client owns the
             // ball, and the ball is no longer parented.
-            if (a == null || !a.committed || !__instance.AmIBallOwner || __instance.IsBallParented) return;
+            if (basketball == null || !basketball.committed || !__instance.AmIBallOwner || __instance.IsBallParented) return;
             // Native aim is directional but shares its force formula with a
             // lane release. A held bat may replace the bounded direction for
             // this one verified, locally executed shot only.
-            if (a.root.BatEquipped && a.root.LocalBat.SwingId == a.shotSwing)
+            if (basketball.root.BatEquipped && basketball.root.LocalBat.SwingId == basketball.shotSwing)
             {
-                __instance.SetBallPosition(a.root.BallTossTarget(false));
-                a.root.LocalBat.NativeBallContact(__instance.BasketBallInstance.GetComponent<Collider>(),
+                __instance.SetBallPosition(basketball.root.BallTossTarget(false));
+                basketball.root.LocalBat.NativeBallContact(__instance.BasketBallInstance.GetComponent<Collider>(),
                     Time.realtimeSinceStartupAsDouble);
             }
         }
@@ -406,12 +406,12 @@ namespace BonkTogether
             var manager = Manager;
             // The handle is read before the field is cleared. Finish also clears the field, so
             // reading it later would return null and the coroutine could not be stopped.
-            Coroutine owner = manager ? (Coroutine)shotRoutine.GetValue(manager) : null;
+            Coroutine routine = manager ? (Coroutine)shotRoutine.GetValue(manager) : null;
             if (manager) shotRoutine.SetValue(manager, null);
             // Finish runs before StopCoroutine. It clears committed and sets ending, so if
             // stopping the wrapper leads back into Finish, the guard returns at once.
             Finish();
-            if (manager && owner != null) manager.StopCoroutine(owner);
+            if (manager && routine != null) manager.StopCoroutine(routine);
         }
         private void Finish()
         {

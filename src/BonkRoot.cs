@@ -229,8 +229,8 @@ namespace BonkTogether
             {
                 // Release reports whether the press was held long enough for an overhead and how
                 // long the player wound up, and both set the swing kind.
-                if (gesture.Release(now, out bool held60, out double planted))
-                    SwingKind(now, held60, planted);
+                if (gesture.Release(now, out bool overhead, out double anticipation))
+                    SwingKind(now, overhead, anticipation);
             }
             else if (gesture.Holding && !held) CancelAttack();
             // Charging is shown only after 0.9 s since the current swing started, so a press

@@ -111,11 +111,11 @@ namespace BonkTogether
             int cluster = Cluster(new Vector3(state.X, state.Y, state.Z));
             if (cluster == 0) return false;
             // Capacity minus Stock is the number of fruit already taken from this tree.
-            int notFalling = state.Capacity - state.Stock;
+            int taken = state.Capacity - state.Stock;
             // Hides for this tree are cleared first, so a state that shows more fruit restores the
             // ones a previous state hid.
             for (int i = 0; i < hidden.Length; i++) if (treeIds[i] == state.ObjectId) hidden[i] = 0;
-            for (int i = 0; i < Math.Min(notFalling, cluster); i++)
+            for (int i = 0; i < Math.Min(taken, cluster); i++)
             {
                 treeIds[selected[i]] = state.ObjectId;
                 // While stock remains the taken fruit stay hidden; at zero stock they reappear
@@ -123,7 +123,7 @@ namespace BonkTogether
                 hidden[selected[i]] = state.Stock > 0 ? double.PositiveInfinity : now + state.CooldownMs / 1000d;
             }
             hasHidden = true;
-            if (!emit || notFalling < 1) return true;
+            if (!emit || taken < 1) return true;
 
             Drop drop = null; foreach (Drop item in drops) if (!item.Object || !item.Object.activeSelf || now - item.Started >= 4) { drop = item; break; }
             if (drop == null) return false; // Every drop is busy; skip the cue instead of allocating.
@@ -136,9 +136,9 @@ namespace BonkTogether
             // The falling copy starts at the most recently taken fruit. When more fruit are taken
             // than the cluster holds, the index wraps and the start is nudged 0.15 sideways so it
             // does not overlap.
-            Matrix4x4 source = native.CoconutBatches.Matrices[selected[(notFalling - 1) % cluster]];
+            Matrix4x4 source = native.CoconutBatches.Matrices[selected[(taken - 1) % cluster]];
             Vector3 position = source.GetColumn(3);
-            if (notFalling > cluster) position += Vector3.right * .15f;
+            if (taken > cluster) position += Vector3.right * .15f;
             drop.Object.transform.SetPositionAndRotation(position, source.rotation);
             drop.Scale = source.lossyScale; drop.Object.transform.localScale = drop.Scale; drop.Object.SetActive(true);
             drop.Started = now; drop.Bounced = false;

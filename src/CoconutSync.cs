@@ -55,11 +55,11 @@ namespace BonkTogether
         }
         void Election(double now)
         {
-            ulong e = network.Leader, id = network.LeaderSession;
-            if (e == leader && id == epoch) return;
+            ulong currentLeader = network.Leader, session = network.LeaderSession;
+            if (currentLeader == leader && session == epoch) return;
             // A leader change drops queued sends and starts a 10.5 s collection window when other
             // peers exist; alone, no window opens.
-            leader = e; epoch = id; outgoing.Clear(); changed = true; collecting = network.Self == leader && network.Peers.Count > 0;
+            leader = currentLeader; epoch = session; outgoing.Clear(); changed = true; collecting = network.Self == leader && network.Peers.Count > 0;
             collectUntil = now + (network.Peers.Count > 0 ? 10.5 : 0);
         }
         public void Tick(double now)

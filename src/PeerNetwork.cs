@@ -97,7 +97,7 @@ internal sealed class PeerNetwork : IDisposable
 		bool changed=false;found.Clear();incompatibleNow.Clear();
 		// Caps the scan at 256 members to bound the cost of a malformed member count.
 		int count=Math.Min(256,SteamMatchmaking.GetNumLobbyMembers(lobby));CSteamID self=SteamUser.GetSteamID();
-		Peer localPeer;
+		Peer known;
 		for (int i=0;i<count;i++)
 		{
 			CSteamID id=SteamMatchmaking.GetLobbyMemberByIndex(lobby,i);if (id==self) continue;
@@ -121,9 +121,9 @@ internal sealed class PeerNetwork : IDisposable
 			found.Add(id.m_SteamID);
 			// A new session from a known member means they rejoined, so their old channel is
 			// closed and their state is rebuilt from scratch rather than carried over.
-			if (!Peers.TryGetValue(id.m_SteamID,out localPeer) || localPeer.State.Session!=session)
+			if (!Peers.TryGetValue(id.m_SteamID,out known) || known.State.Session!=session)
 			{
-				if (localPeer!=null) SteamNetworking.CloseP2PChannelWithUser(localPeer.Id,Wire.Channel);
+				if (known!=null) SteamNetworking.CloseP2PChannelWithUser(known.Id,Wire.Channel);
 				Peers[id.m_SteamID]=new Peer { Id=id, State=new PeerState(session,asset) };changed=true;
 				// The new peer gets a snapshot at once instead of waiting up to 2 s for the next
 				// broadcast.

@@ -232,7 +232,7 @@ namespace BonkTogether.Core {
         /// <summary>
         /// Leading magic word written before the version; packets without it fail decode.
         /// </summary>
-        const int Max = 1263423298;
+        const int Magic = 1263423298;
 
         public static bool Finite(float n) { return !float.IsNaN(n) && !float.IsInfinity(n); }
         /// <summary>Full semantic validation before a value crosses a channel.</summary>
@@ -326,7 +326,7 @@ namespace BonkTogether.Core {
             // set.
             if (!Valid(m)) throw new ArgumentException("Invalid Bonk Together message");
             using (var stream = new MemoryStream(Size)) using (var w = new BinaryWriter(stream)) {
-                w.Write(Max); w.Write((byte)Version); w.Write((byte)m.Kind); w.Write((ushort)(
+                w.Write(Magic); w.Write((byte)Version); w.Write((byte)m.Kind); w.Write((ushort)(
                     (m.Equipped ? 1 : 0) | (m.LeftHanded ? 2 : 0) | (m.PlayerHit ? 4 : 0)
                     | (m.Reverse ? 8 : 0) | (m.Chained ? 16 : 0) | (m.Rebounded ? 32 : 0) | (m.FreshEquip ? 64 : 0)
                     | (m.Overhead ? 256 : 0) | (m.Preparing ? 0x200 : 0)
@@ -351,7 +351,7 @@ namespace BonkTogether.Core {
             m = default(Message);
             if (data == null || size != Size || data.Length < size) return false;
             using (var r = new BinaryReader(new MemoryStream(data, 0, size, false))) {
-                if (r.ReadUInt32() != Max || r.ReadByte() != Version) return false;
+                if (r.ReadUInt32() != Magic || r.ReadByte() != Version) return false;
                 m.Kind = (MessageKind)r.ReadByte(); ushort f = r.ReadUInt16();
                 // Any flag bit outside the twelve known ones fails decode.
                 if ((f & ~0x0f7f) != 0) return false;
