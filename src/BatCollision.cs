@@ -112,7 +112,7 @@ internal sealed class BatCollision
 	{
 		if (!impact.Collider || impact.Saturated || impact.Collider.GetComponent<BonkNpcTarget>()) return;
 		var collider = impact.Collider;
-		float bestDistance = float.MaxValue, bestT = .5f, broadDistance = float.MaxValue; bool complex = SupportsClosest(collider);
+		float bestDistance = float.MaxValue, bestT = .5f, broadDistance = float.MaxValue; bool supportsClosest = SupportsClosest(collider);
 		Vector3 chosen = (shaft.A + shaft.B) * .5f, chosenNormal = impact.Normal;
 		var hit = default(RaycastHit);
 		Vector3 along = (shaft.B - shaft.A).normalized;
@@ -122,7 +122,7 @@ internal sealed class BatCollision
 		for (int i = 0; i <= 8; i++)
 		{
 			float t = i / 8f; Vector3 point = Vector3.Lerp(shaft.A, shaft.B, t);
-			if (complex)
+			if (supportsClosest)
 			{
 				Vector3 nearest = collider.ClosestPoint(point); float distance = (point - nearest).sqrMagnitude;
 				if (distance > 1e-8f && distance < .0144f) Accept(shaft, nearest, (point - nearest).normalized, ref bestDistance, ref chosen, ref chosenNormal);
@@ -134,7 +134,7 @@ internal sealed class BatCollision
 				if (collider.Raycast(new Ray(point + direction * .12f, -direction), out hit, .24f)) Accept(shaft, hit.point, hit.normal, ref bestDistance, ref chosen, ref chosenNormal);
 			}
 		}
-		if (complex)
+		if (supportsClosest)
 		{
 			// Ternary search over ±1/8 of the shaft around the closest sample. Twelve steps shrink
 			// the window by a factor of (2/3)^12, about 0.8%.
@@ -145,9 +145,9 @@ internal sealed class BatCollision
 				Vector3 left = Vector3.Lerp(shaft.A, shaft.B, a), right = Vector3.Lerp(shaft.A, shaft.B, b);
 				if ((left - collider.ClosestPoint(left)).sqrMagnitude < (right - collider.ClosestPoint(right)).sqrMagnitude) hi = b; else lo = a;
 			}
-			Vector3 edge = Vector3.Lerp(shaft.A, shaft.B, (lo + hi) * .5f), nearest2 = collider.ClosestPoint(edge);
-			if ((edge - nearest2).sqrMagnitude > 1e-8f && (edge - nearest2).sqrMagnitude < .0144f)
-				Accept(shaft, nearest2, (edge - nearest2).normalized, ref bestDistance, ref chosen, ref chosenNormal);
+			Vector3 edge = Vector3.Lerp(shaft.A, shaft.B, (lo + hi) * .5f), edgeNearest = collider.ClosestPoint(edge);
+			if ((edge - edgeNearest).sqrMagnitude > 1e-8f && (edge - edgeNearest).sqrMagnitude < .0144f)
+				Accept(shaft, edgeNearest, (edge - edgeNearest).normalized, ref bestDistance, ref chosen, ref chosenNormal);
 		}
 		impact.Point = chosen; impact.Normal = chosenNormal;
 	}

@@ -31,8 +31,8 @@ namespace BonkTogether
         private readonly Harmony escapePatch;
         private TaskManager tasks; private GameObject previousPanel; private ClosePanelType previousType;
         private Action previousClose; private readonly Action close;
-        private static readonly Color Paper = new Color(0.39f, 0.29f, 0.33f), Muted = new Color(0.46f, 0.43f, 0.44f);
-        private static readonly Color Accent = new Color(0.91f, 0.82f, 0.7f), Dark = new Color(0.96f, 0.93f, 0.87f);
+        private static readonly Color Ink = new Color(0.39f, 0.29f, 0.33f), Muted = new Color(0.46f, 0.43f, 0.44f);
+        private static readonly Color Accent = new Color(0.91f, 0.82f, 0.7f), Paper = new Color(0.96f, 0.93f, 0.87f);
         public static readonly Color[] Palette = new[] { new Color(0.46f, 0.32f, 0.2f), new Color(0.89f, 0.84f, 0.72f), new Color(0.22f, 0.23f, 0.25f), new Color(0.8f, 0.24f, 0.2f), new Color(0.25f, 0.43f, 0.75f), new Color(0.33f, 0.58f, 0.36f), new Color(0.58f, 0.36f, 0.69f) };
         public bool Open { get; private set; }
         public bool OwnsLock
@@ -125,12 +125,12 @@ namespace BonkTogether
             shield.AddComponent<Button>().onClick.AddListener(() => SetOpen(false));
             shield.SetActive(false);
 
-            panel = Box(canvasObject.transform, "Settings", Dark, 16, 66, 392, 634);
+            panel = Box(canvasObject.transform, "Settings", Paper, 16, 66, 392, 634);
             if (native.Frame) native.Style(panel.GetComponent<Image>(), native.FrameImage, 392f);
             header = Box(panel.transform, "Tape header", Accent, 0, 0, 392, 52).GetComponent<Image>();
             if (native.Header) native.Style(header, native.HeaderImage, 392f);
-            Box(panel.transform, "Header edge", Paper, 0, 50, 392, 2, false);
-            Label(panel.transform, "Bonk Together", 22, 12, 235, 30, 23, Paper);
+            Box(panel.transform, "Header edge", Ink, 0, 50, 392, 2, false);
+            Label(panel.transform, "Bonk Together", 22, 12, 235, 30, 23, Ink);
             Button pageButton = Button(panel.transform, "World", 268, 13, 62, 28, () =>
             {
                 bool world = !worldPage.activeSelf;
@@ -148,7 +148,7 @@ namespace BonkTogether
                 closeButton.GetComponent<Image>().color = native.CloseImage.color;
             }
             Label(panel.transform, "Grip tape", 22, 58, 130, 24, 17, Muted);
-            tapeName = Label(panel.transform, "", 200, 58, 170, 24, 17, Paper);
+            tapeName = Label(panel.transform, "", 200, 58, 170, 24, 17, Ink);
             tapeName.alignment = TextAlignmentOptions.Right;
             for (int index = 0; index < 7; index++)
             {
@@ -184,7 +184,7 @@ namespace BonkTogether
             Toggle("Bat basketball", Plugin.Basketball, 248);
             Toggle("Allow ball disarms", Plugin.BallDisarms, 282);
             Slider("Launch distance", Plugin.LaunchDistance, 20f, 160f, 330, v => Mathf.RoundToInt(v) + " m");
-            Label(worldPage.transform, "Hints", 22, 392, 348, 25, 17, Paper);
+            Label(worldPage.transform, "Hints", 22, 392, 348, 25, 17, Ink);
             Label(worldPage.transform, "• Try hitting a shade with a charged swing\n• Try hitting a basketball your friend's holding\n• Try hitting a basketball\n• Try hitting a person", 22, 427, 348, 112, 14, Muted);
 
             controlsParent = panel.transform;
@@ -196,18 +196,18 @@ namespace BonkTogether
             {
                 // Added last so it draws above every control. Raycasts are off so it doesn't
                 // swallow clicks meant for the controls.
-                Image border = Box(panel.transform, "Native border", Paper, 0, 0, 392, 634).GetComponent<Image>();
+                Image border = Box(panel.transform, "Native border", Ink, 0, 0, 392, 634).GetComponent<Image>();
                 native.Style(border, native.BorderImage, 392f);
                 border.raycastTarget = false;
             }
             panel.SetActive(false);
 
-            GameObject hintObject = Box(canvasObject.transform, "Controls hint", Dark, 16, 16, 0, 34);
+            GameObject hintObject = Box(canvasObject.transform, "Controls hint", Paper, 16, 16, 0, 34);
             hintRect = hintObject.GetComponent<RectTransform>(); hint = hintObject.AddComponent<CanvasGroup>(); hint.alpha = 0; hint.blocksRaycasts = false;
-            hintText = Label(hintObject.transform, "", 12, 7, 0, 20, 14, Paper); hintText.overflowMode = TextOverflowModes.Overflow;
+            hintText = Label(hintObject.transform, "", 12, 7, 0, 20, 14, Ink); hintText.overflowMode = TextOverflowModes.Overflow;
             hintObject.AddComponent<Button>().onClick.AddListener(() => SetOpen(!Open));
 
-            GameObject counterObject = Box(canvasObject.transform, "Session counter", Dark, 0, -16, 0, 34);
+            GameObject counterObject = Box(canvasObject.transform, "Session counter", Paper, 0, -16, 0, 34);
             counterObject.GetComponent<Image>().raycastTarget = false;
             counterRect = counterObject.GetComponent<RectTransform>(); counterRect.anchorMin = counterRect.anchorMax = counterRect.pivot = new Vector2(0.5f, 1);
             counter = counterObject.AddComponent<CanvasGroup>(); counter.alpha = 0; counter.blocksRaycasts = false; counter.interactable = false;
@@ -410,27 +410,27 @@ namespace BonkTogether
             if (tapeName.text != name) tapeName.text = name;
             // Tints the header 42% of the way from the panel colour toward the chosen tape's
             // palette colour.
-            header.color = Color.Lerp(Dark, Palette[(int)Plugin.Tape.Value], 0.42f);
+            header.color = Color.Lerp(Paper, Palette[(int)Plugin.Tape.Value], 0.42f);
             for (int index = 0; index < swatches.Length; index++)
             {
                 Outline mark = swatches[index].GetComponent<Outline>();
                 // The Outline is added on first refresh and reused afterwards; only the selected
                 // swatch's outline is enabled.
                 if (!mark) mark = swatches[index].gameObject.AddComponent<Outline>();
-                mark.effectColor = Paper; mark.effectDistance = new Vector2(2, -2);
+                mark.effectColor = Ink; mark.effectDistance = new Vector2(2, -2);
                 mark.enabled = index == (int)Plugin.Tape.Value;
             }
         }
         private void Toggle(string name, ConfigEntry<bool> entry, float y)
         {
-            Label(controlsParent, name, 22, y + 5, 275, 25, 17, Paper);
+            Label(controlsParent, name, 22, y + 5, 275, 25, 17, Ink);
             Button button = Button(controlsParent, "", 310, y, 60, 30, () => { entry.Value = !entry.Value; owner.SettingsChanged(); Refresh(); });
             TextMeshProUGUI label = button.GetComponentInChildren<TextMeshProUGUI>();
             refresh.Add(() =>
             {
                 string text = entry.Value ? "On" : "Off";
                 if (label.text != text) label.text = text;
-                label.color = Paper;
+                label.color = Ink;
                 Image image = button.GetComponent<Image>();
                 Color color = entry.Value ? Accent : new Color(0.86f, 0.84f, 0.81f);
                 if (image.color != color) image.color = color;
@@ -439,7 +439,7 @@ namespace BonkTogether
 
         private void Slider(string name, ConfigEntry<float> entry, float min, float max, float y, Func<float, string> display)
         {
-            Label(controlsParent, name, 22, y, 260, 24, 17, Paper);
+            Label(controlsParent, name, 22, y, 260, 24, 17, Ink);
             TextMeshProUGUI valueLabel = Label(controlsParent, "", 300, y, 70, 24, 16, Muted);
             valueLabel.alignment = TextAlignmentOptions.Right;
             GameObject sliderObject = Box(controlsParent, name + " slider", Color.clear, 22, y + 25, 348, 24);
@@ -460,7 +460,7 @@ namespace BonkTogether
             RectTransform handleAreaRect = handleArea.GetComponent<RectTransform>();
             handleAreaRect.anchorMin = new Vector2(0, 0.5f); handleAreaRect.anchorMax = new Vector2(1, 0.5f);
             handleAreaRect.sizeDelta = Vector2.zero;
-            GameObject handle = Box(handleArea.transform, "Handle", Paper, 0, 0, 18, 18);
+            GameObject handle = Box(handleArea.transform, "Handle", Ink, 0, 0, 18, 18);
             RectTransform handleRect = handle.GetComponent<RectTransform>();
             handleRect.pivot = handleRect.anchorMin = handleRect.anchorMax = new Vector2(0.5f, 0.5f);
             handleRect.anchoredPosition = Vector2.zero;
@@ -568,7 +568,7 @@ namespace BonkTogether
         {
             GameObject gameObject = Box(parent, value.Length > 0 ? value : "Option", new Color(0.92f, 0.87f, 0.8f), x, y, width, height);
             Button button = gameObject.AddComponent<Button>();
-            Label(gameObject.transform, value, 0, 0, width, height, 15, Paper).alignment = TextAlignmentOptions.Center;
+            Label(gameObject.transform, value, 0, 0, width, height, 15, Ink).alignment = TextAlignmentOptions.Center;
             button.onClick.AddListener(click);
             Navigation navigation = button.navigation; navigation.mode = Navigation.Mode.None; button.navigation = navigation;
             return button;
@@ -585,7 +585,7 @@ namespace BonkTogether
 
         private void CreateSecrets()
         {
-            GameObject note = Box(canvasObject.transform, "A little note", Dark, 0, 0, 800, 250);
+            GameObject note = Box(canvasObject.transform, "A little note", Paper, 0, 0, 800, 250);
             RectTransform noteRect = note.GetComponent<RectTransform>();
             noteRect.pivot = noteRect.anchorMin = noteRect.anchorMax = new Vector2(0.5f, 0.5f);
             noteRect.anchoredPosition = Vector2.zero;
@@ -600,7 +600,7 @@ namespace BonkTogether
             Graphic heartsGraphic = hearts.GetComponent<NoteHearts>();
             heartsGraphic.color = Color.white;
             heartsGraphic.raycastTarget = false;
-            TextMeshProUGUI label = Label(note.transform, Dedication, 146, 65, 508, 120, 22, Paper);
+            TextMeshProUGUI label = Label(note.transform, Dedication, 146, 65, 508, 120, 22, Ink);
             // Rich text is turned off so the note's characters render literally.
             label.richText = false;
             label.alignment = TextAlignmentOptions.Center;

@@ -189,8 +189,8 @@ internal sealed class SceneryDent : IDisposable
 		for(int i=0;i<count;i++)
 		{
 			Vector3 world=matrix.MultiplyPoint3x4(vertices[i]),delta=world-point;float along=Vector3.Dot(delta,normal);
-			Vector3 flat=Vector3.ProjectOnPlane(delta,normal);float vertical2=flat.y;flat.y=0;
-			float influence=Mathf.Exp(-(vertical2*vertical2)/(vertical*vertical)-flat.sqrMagnitude/(radius*radius))*Mathf.Clamp01(1+along/reveal);
+			Vector3 flat=Vector3.ProjectOnPlane(delta,normal);float height=flat.y;flat.y=0;
+			float influence=Mathf.Exp(-(height*height)/(vertical*vertical)-flat.sqrMagnitude/(radius*radius))*Mathf.Clamp01(1+along/reveal);
 			// The peak inward push is 0.095·pulse. For example, pulse 1 at the contact point moves
 			// a vertex 0.095 units.
 			float amount=.095f*pulse*influence;Displacement=Mathf.Max(Displacement,Mathf.Abs(amount));

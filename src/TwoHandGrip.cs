@@ -24,13 +24,13 @@ internal sealed class TwoHandGrip
     {
         // The palm sits at an offset from the wrist bone, so the wrist is aimed at target minus
         // that offset.
-        Vector3 deskTarget = target - pose.Offset(wrist);
+        Vector3 wristTarget = target - pose.Offset(wrist);
         Vector3 shoulder = upper.position;
         Vector3 elbow = lower.position;
         Vector3 currentHand = hand.position;
         float upperLength = Vector3.Distance(shoulder, elbow);
         float lowerLength = Vector3.Distance(elbow, currentHand);
-        Vector3 toTarget = deskTarget - shoulder;
+        Vector3 toTarget = wristTarget - shoulder;
         // Clamped strictly inside the reachable band so the law-of-cosines terms below never
         // divide by zero or take the root of a negative.
         float distance = Mathf.Clamp(toTarget.magnitude, Mathf.Abs(upperLength - lowerLength) + .0001f, upperLength + lowerLength - .0001f);
@@ -38,14 +38,14 @@ internal sealed class TwoHandGrip
         Vector3 preferred = Vector3.ProjectOnPlane(pole - shoulder, axis);
         if (preferred.sqrMagnitude < .000001f) preferred = Vector3.ProjectOnPlane(upper.forward, axis);
         if (preferred.sqrMagnitude < .000001f) preferred = Vector3.Cross(axis, Vector3.up);
-        // Despite the name, this is a length: the elbow's projection along the axis. For example,
+        // The elbow's projection along the axis, a length. For example,
         // upper 0.3, lower 0.3 and distance 0.4 give 0.2.
-        float shoulderAngle = (upperLength * upperLength + distance * distance - lowerLength * lowerLength) / (2 * distance);
+        float elbowAlong = (upperLength * upperLength + distance * distance - lowerLength * lowerLength) / (2 * distance);
         preferred.Normalize();
         // Radius of the circle the elbow can lie on. With the example above it is sqrt(0.09 −
         // 0.04) ≈ 0.22.
-        float circleRadius = Mathf.Sqrt(Mathf.Max(0, upperLength * upperLength - shoulderAngle * shoulderAngle));
-        Vector3 bestElbow = shoulder + axis * shoulderAngle;
+        float circleRadius = Mathf.Sqrt(Mathf.Max(0, upperLength * upperLength - elbowAlong * elbowAlong));
+        Vector3 bestElbow = shoulder + axis * elbowAlong;
         Vector3 best = bestElbow + preferred * circleRadius;
         float bestCost = Cost(body.ArmClearance(shoulder, best, radius, .35f), preferred, preferred, best - shoulder);
         Vector3 bestBend = preferred;
@@ -55,9 +55,9 @@ internal sealed class TwoHandGrip
             Vector3 bend = Quaternion.AngleAxis(degrees, axis) * preferred;
             // Offset from the shoulder. Cost needs the offset, while ArmClearance needs the world
             // point.
-            Vector3 candidateElbow = axis * shoulderAngle + bend * circleRadius;
-            Vector3 candidateHand = shoulder + candidateElbow;
-            float cost = Cost(body.ArmClearance(shoulder, candidateHand, radius, .35f), bend, preferred, candidateElbow);
+            Vector3 candidateElbow = axis * elbowAlong + bend * circleRadius;
+            Vector3 candidatePoint = shoulder + candidateElbow;
+            float cost = Cost(body.ArmClearance(shoulder, candidatePoint, radius, .35f), bend, preferred, candidateElbow);
             if (cost < bestCost) { bestCost = cost; bestBend = bend; }
         }
         // Sample finer around the winner.
@@ -67,9 +67,9 @@ internal sealed class TwoHandGrip
             for (int sign = -1; sign <= 1; sign += 2)
             {
                 Vector3 bend = Quaternion.AngleAxis(step * sign, axis) * center;
-                Vector3 candidateElbow = axis * shoulderAngle + bend * circleRadius;
-                Vector3 candidateHand = shoulder + candidateElbow;
-                float cost = Cost(body.ArmClearance(shoulder, candidateHand, radius, .35f), bend, preferred, candidateElbow);
+                Vector3 candidateElbow = axis * elbowAlong + bend * circleRadius;
+                Vector3 candidatePoint = shoulder + candidateElbow;
+                float cost = Cost(body.ArmClearance(shoulder, candidatePoint, radius, .35f), bend, preferred, candidateElbow);
                 if (cost < bestCost) { bestCost = cost; bestBend = bend; }
             }
         }
@@ -83,19 +83,19 @@ internal sealed class TwoHandGrip
                 // Rate 28 per second. At 1/60 s the blend takes about 37 % of the way to the
                 // winner each frame.
                 Vector3 candidate = Vector3.Slerp(prior, bestBend, 1 - Mathf.Exp(-28 * delta)).normalized;
-                if (body.ArmClearance(shoulder, shoulder + axis * shoulderAngle + candidate * circleRadius, radius, .35f) >= .004f - .003f * relaxed)
+                if (body.ArmClearance(shoulder, shoulder + axis * elbowAlong + candidate * circleRadius, radius, .35f) >= .004f - .003f * relaxed)
                     bestBend = candidate;
             }
         }
         // Stored in the shoulder parent's space so the history follows body rotation.
         previousBend = upper.parent.InverseTransformDirection(bestBend);
         previousWorldBend = bestBend;
-        Vector3 solvedElbow = shoulder + axis * shoulderAngle + bestBend * circleRadius;
+        Vector3 solvedElbow = shoulder + axis * elbowAlong + bestBend * circleRadius;
         ArmClearance = body.ArmClearance(shoulder, solvedElbow, radius, .35f);
         // Rotates the upper arm onto the solved elbow, then the forearm onto the target. The
         // forearm uses positions read after the upper-arm change.
         upper.rotation = Quaternion.FromToRotation(elbow - shoulder, solvedElbow - shoulder) * upper.rotation;
-        lower.rotation = Quaternion.FromToRotation(hand.position - lower.position, deskTarget - lower.position) * lower.rotation;
+        lower.rotation = Quaternion.FromToRotation(hand.position - lower.position, wristTarget - lower.position) * lower.rotation;
         hand.rotation = wrist;
     }
     private Vector3 shoulder;
@@ -157,12 +157,12 @@ internal sealed class TwoHandGrip
     // returned value is the raw clearance of the lowest-cost bend.
     public float AvailableClearance(Vector3 target, Quaternion wrist, BodyEnvelope body, float radius, out float poseCost)
     {
-        Vector3 deskTarget = target - pose.Offset(wrist);
+        Vector3 wristTarget = target - pose.Offset(wrist);
         float A = upperLength, C = lowerLength;
-        Vector3 axis = (deskTarget - shoulder).normalized;
-        float distance = Mathf.Clamp(Vector3.Distance(deskTarget, shoulder), Mathf.Abs(A - C) + .0001f, A + C - .0001f);
-        float shoulderAngle = (A * A + distance * distance - C * C) / (2 * distance);
-        float circleRadius = Mathf.Sqrt(Mathf.Max(0, A * A - shoulderAngle * shoulderAngle));
+        Vector3 axis = (wristTarget - shoulder).normalized;
+        float distance = Mathf.Clamp(Vector3.Distance(wristTarget, shoulder), Mathf.Abs(A - C) + .0001f, A + C - .0001f);
+        float elbowAlong = (A * A + distance * distance - C * C) / (2 * distance);
+        float circleRadius = Mathf.Sqrt(Mathf.Max(0, A * A - elbowAlong * elbowAlong));
         Vector3 preferred = Vector3.ProjectOnPlane(Vector3.up, axis).normalized;
         if (preferred.sqrMagnitude < .1f) preferred = Vector3.ProjectOnPlane(Vector3.forward, axis).normalized;
         float best = float.MaxValue, bestRaw = float.MinValue;
@@ -171,7 +171,7 @@ internal sealed class TwoHandGrip
         // not change its state.
         for (int degrees = 0; degrees < 360; degrees += 30)
         {
-            Vector3 elbow = axis * shoulderAngle + Quaternion.AngleAxis(degrees, axis) * preferred * circleRadius;
+            Vector3 elbow = axis * elbowAlong + Quaternion.AngleAxis(degrees, axis) * preferred * circleRadius;
             float raw = body.ArmClearance(shoulder, shoulder + elbow, radius, .35f);
             float style = ElbowStyleCost(elbow);
             float barrier = .004f - .003f * relaxed - raw;

@@ -129,14 +129,14 @@ internal sealed class WorldInteractions : IDisposable
                     continue;
                 var target = new GameObject("Bonk Together NPC target") { layer = 2 };
                 target.transform.SetParent(parent, false);
-                var peer = target.AddComponent<BonkNpcTarget>();
-                peer.Npc = npc;
+                var proxy = target.AddComponent<BonkNpcTarget>();
+                proxy.Npc = npc;
                 var capsule = target.AddComponent<CapsuleCollider>();
                 // The capsule starts disabled. Contact is found through VirtualContact and Near,
                 // which test BonkNpcTarget.Bounds.
                 capsule.enabled = false;
-                peer.Collider = capsule;
-                WorldTargets.Npcs.Add(peer);
+                proxy.Collider = capsule;
+                WorldTargets.Npcs.Add(proxy);
             }
             var dialogueTemplate = Object.FindFirstObjectByType<NPCTextController>();
             // Residents need an existing NPC speech object as a template, so setup fails when the
@@ -153,13 +153,13 @@ internal sealed class WorldInteractions : IDisposable
                     continue;
                 var character = new GameObject("Bonk Together resident target") { layer = 2 };
                 character.transform.SetParent(animator.transform, false);
-                var peer = character.AddComponent<BonkNpcTarget>();
-                WorldTargets.Npcs.Add(peer);
+                var proxy = character.AddComponent<BonkNpcTarget>();
+                WorldTargets.Npcs.Add(proxy);
                 var resident = character.AddComponent<BonkResident>();
-                peer.Resident = resident;
+                proxy.Resident = resident;
                 var capsule = character.AddComponent<CapsuleCollider>();
                 capsule.enabled = false;
-                peer.Collider = capsule;
+                proxy.Collider = capsule;
                 resident.Initialize(role, dialogueTemplate);
             }
         }
@@ -228,11 +228,11 @@ internal sealed class WorldInteractions : IDisposable
     {
         var hit = new Vector3(message.X, message.Y, message.Z);
         var direction = new Vector3(message.DX, 0, message.DZ);
-        var local_player = GameAccess.LocalPlayer;
+        var localPlayer = GameAccess.LocalPlayer;
         // NPC hits farther than 12 m from the local player are ignored, since 144 is 12 squared. A
         // missing local player also ignores them.
-        if (message.World == WorldAction.Npc && (!local_player ||
-                    (hit - local_player.transform.position).sqrMagnitude > 144))
+        if (message.World == WorldAction.Npc && (!localPlayer ||
+                    (hit - localPlayer.transform.position).sqrMagnitude > 144))
             return;
         if (message.World == WorldAction.Npc)
         {
@@ -272,9 +272,9 @@ internal sealed class WorldInteractions : IDisposable
         if (message.World == WorldAction.Umbrella && local && Plugin.UmbrellaLaunch.Value && now - lastLaunch > 2 &&
             WorldTargets.Shade(collider) && actor == GameAccess.LocalPlayer && GameAccess.Ready(actor, false))
         {
-            var motion = actor.GetComponentInChildren<PlayerMovementController>();
+            var movement = actor.GetComponentInChildren<PlayerMovementController>();
             var controller = actor.GetComponentInChildren<CharacterController>();
-            if (motion && controller && controller.enabled)
+            if (movement && controller && controller.enabled)
             {
                 var settings = ScriptableSingleton<GameSettings>.I;
                 var gravity = Mathf.Max(0.1f, settings.FallAcceleration);
@@ -292,26 +292,26 @@ internal sealed class WorldInteractions : IDisposable
                     ? Mathf.Sqrt(2 * rise / gravity) : fall / gravity + (rise - terminal) / fall);
                 lastLaunch = launchStarted = now;
                 launched = controller;
-                launchMovement = motion;
+                launchMovement = movement;
                 // Recoil can last at most flight time plus 3 s, held between 3 and 25 s.
                 launchUntil = now + Mathf.Clamp(flight + 3, 3, 25);
                 // Horizontal speed spreads LaunchDistance over the flight time, held between 2 and
                 // 80. For example, a distance of 20 over a 2 s flight gives 10.
                 recoil = LaunchDirection(direction, message.Swing) *
                     Mathf.Clamp(Plugin.LaunchDistance.Value / Mathf.Max(1, flight), 2, 80);
-                AccessTools.Field(typeof(PlayerMovementController), "_isBounceMove").SetValue(motion, true);
+                AccessTools.Field(typeof(PlayerMovementController), "_isBounceMove").SetValue(movement, true);
                 var animator = collider.GetComponentInParent<PurrNet.NetworkAnimator>();
                 if (animator)
                 {
-                    motion.PlayUmbrellaAnim(animator);
+                    movement.PlayUmbrellaAnim(animator);
                     return;
                 }
             }
         }
         else if (message.World == WorldAction.Basketball)
             Basketball.Hit(hit, direction, message.Overhead, now);
-        else if (message.World == WorldAction.BallDisarm && !local && local_player &&
-                message.Target == GameAccess.PlayerId(local_player))
+        else if (message.World == WorldAction.BallDisarm && !local && localPlayer &&
+                message.Target == GameAccess.PlayerId(localPlayer))
             Basketball.Disarm(hit, direction, now);
     }
 
@@ -397,9 +397,9 @@ internal static class WorldTargets
     {
         if (!collider)
             return null;
-        var peer = collider.GetComponent<BonkNpcTarget>();
-        if (peer)
-            return peer.Npc;
+        var proxy = collider.GetComponent<BonkNpcTarget>();
+        if (proxy)
+            return proxy.Npc;
         var npc = collider.GetComponentInParent<NPCTextController>();
         if (!npc)
             npc = collider.GetComponentInChildren<NPCTextController>(true);
