@@ -594,7 +594,7 @@ namespace BonkTogether
                     Fit(now, elapsed, true, Vector3.Lerp(safeCenter, candidateCenter, sweepFraction), Quaternion.Slerp(safeRotation, candidateRotation, sweepFraction));
                     // If that fit still overlaps or breaks the grip, the last safe pose is used as
                     // is.
-                    if (collision.Overlap(Shaft(), Thickness * .04f, out var _) || GripError > .001f || BodyClearance < -.01f) { Restore(); Fit(now, safeElapsed, true, safeCenter, safeRotation); }
+                    if (collision.Overlap(Shaft(), Thickness * .04f, out _) || GripError > .001f || BodyClearance < -.01f) { Restore(); Fit(now, safeElapsed, true, safeCenter, safeRotation); }
                 }
                 bool constrained = localSweep && !hasPrevious || collision.Overlap(Shaft(), Thickness * .04f, out var finalContact) || GripError > .001f || BodyClearance < -.01f || ArmClearance < -.005f;
                 Constrained = localSweep || constrained;
@@ -650,7 +650,7 @@ namespace BonkTogether
             }
             // The swing correction is refreshed only from frames that were not blocked by a sweep,
             // so a collision offset is never kept as a correction.
-            if (localSweep == false && !Rebounded)
+            if (!localSweep && !Rebounded)
             {
                 swingCorrection = Quaternion.Inverse(animator.transform.rotation) * (GripCenter - currentRequested);
                 hasSwingCorrection = true;

@@ -53,9 +53,9 @@ internal sealed class BodyEnvelope {
                     }
                     // Band 0 collects hips and spine bones, band 1 the head; other bones feed
                     // neither band.
-                    int proxy = hb == HumanBodyBones.Head ? 1 : hb == HumanBodyBones.Hips || hb == HumanBodyBones.Spine || hb == HumanBodyBones.Chest || hb == HumanBodyBones.UpperChest ? 0 : -1;
-                    if (proxy != 1 || skinned.name == "Head") {  // only the mesh named Head measures the head
-                    if (proxy >= 0) { var q = Basis(local.TransformPoint(vertices[i]) - root.position); if (measured[proxy]) torso[proxy].Encapsulate(q); else { torso[proxy] = new Bounds(q, Vector3.zero); measured[proxy] = true; } }
+                    int band = hb == HumanBodyBones.Head ? 1 : hb == HumanBodyBones.Hips || hb == HumanBodyBones.Spine || hb == HumanBodyBones.Chest || hb == HumanBodyBones.UpperChest ? 0 : -1;
+                    if (band != 1 || skinned.name == "Head") {  // only the mesh named Head measures the head
+                    if (band >= 0) { var q = Basis(local.TransformPoint(vertices[i]) - root.position); if (measured[band]) torso[band].Encapsulate(q); else { torso[band] = new Bounds(q, Vector3.zero); measured[band] = true; } }
                     }
                 }
             } finally { UnityEngine.Object.Destroy(baked); }

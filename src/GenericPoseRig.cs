@@ -191,7 +191,7 @@ internal sealed class GenericPoseRig
 			{
 				// Height spans only bones that map to humanoid bones, measured in bind pose along
 				// the root's Y.
-				if (Assets.TryHumanBone(source.name, out var _))
+				if (Assets.TryHumanBone(source.name, out _))
 				{
 					float y = bindMatrices[source].GetColumn(3).y;
 					lowest = Mathf.Min(lowest, y);

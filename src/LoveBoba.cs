@@ -8,12 +8,12 @@ internal static class LoveBoba
 	/// <summary>
 	/// Reads a private field by name; the lookup is done once when the class initializes.
 	/// </summary>
-	private static readonly FieldInfo active = AccessTools.Field(typeof(PlayerFXController), "_isBoba3");
+	private static readonly FieldInfo field = AccessTools.Field(typeof(PlayerFXController), "_isBoba3");
 
 	internal static bool Active(PlayerController player)
 	{
 		PlayerFXController fx = (player ? player.GetComponentInChildren<PlayerFXController>() : null);
 		// Returns false when the player or its effects controller is absent.
-		return fx && (bool)active.GetValue(fx);
+		return fx && (bool)field.GetValue(fx);
 	}
 }

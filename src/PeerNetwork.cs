@@ -109,8 +109,7 @@ internal sealed class PeerNetwork : IDisposable
 					incompatibleNow.Add(id.m_SteamID);
 					// The warning and event fire once per member while they stay incompatible; the
 					// set is trimmed below so a member who leaves and returns is reported again.
-					bool first = incompatible.Add(id.m_SteamID);
-					if (first)
+					if (incompatible.Add(id.m_SteamID))
 					{
 						Plugin.Log.LogWarning("A lobby member has an incompatible Bonk Together protocol or asset version. No bat packets will be sent to them.");
 						if (Incompatible!=null) Incompatible();

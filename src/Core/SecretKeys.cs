@@ -32,7 +32,7 @@ namespace BonkTogether.Core {
             foreach (var c in raw.ToString().ToLowerInvariant())
                 if (c >= 'a' && c <= 'z') sb.Append(c);
             string normalised = sb.ToString();
-            int dispenser = normalised.EndsWith("iloveyou", StringComparison.Ordinal) ? 1 : 0;
+            int code = normalised.EndsWith("iloveyou", StringComparison.Ordinal) ? 1 : 0;
             // The second code is one or more p, then at least two o, then a p, all at the end,
             // e.g. "pooop".
             int o = normalised.Length - 1;
@@ -40,13 +40,13 @@ namespace BonkTogether.Core {
             int head = o;
             while (head >= 0 && normalised[head] == 'o') head--;
             // The first code wins when both match.
-            if (dispenser == 0 && o < normalised.Length - 1 && o - head >= 2 && head >= 0 && normalised[head] == 'p')
-                dispenser = 2;
+            if (code == 0 && o < normalised.Length - 1 && o - head >= 2 && head >= 0 && normalised[head] == 'p')
+                code = 2;
             // Within 1.5 s of a match further matches are ignored, but the window is not cleared.
-            if (dispenser == 0 || now < cooldown) return 0;
+            if (code == 0 || now < cooldown) return 0;
             Clear();
             cooldown = now + 1.5;
-            return dispenser;
+            return code;
         }
     }
 }
